@@ -492,7 +492,7 @@ namespace Belvofen.Nornerex.FenriZo
 
         internal bool GetSystemCentralStatus(SystemCentral sc, ref SystemCentralStatus status)
         {
-            if (_srvCore._calm.Status < LicenceStatus.OK)
+            if (_srvCore._calm.Status < CALM.LicenceStatus.NotLicensedExperimentalPeriod)
             {
                 status = SystemCentralStatus.NoConnection;
                 return true;

@@ -37,7 +37,12 @@ namespace Belvofen.Nornerex.FenriZo
       Connected = 0,
       ConnetionLost,
       Reconnected,
-      UnableToConnect
+      UnableToConnect,
+      StartedLoop = Connected,
+      ConnetionEstablished = Connected,
+      ConnetionEstablishedBack = Reconnected,
+      ConnetionRestored = Reconnected,
+      ConnectionResumed = Reconnected
     }
 
     public enum PanelEvent : int
@@ -95,6 +100,7 @@ namespace Belvofen.Nornerex.FenriZo
     public enum ElementMode : int
     {
       Normal = 0,
+      Enabled = Normal,
       Disabled = 1,
       Test = 2,
       Activated = 3,
@@ -467,7 +473,7 @@ namespace Belvofen.Nornerex.FenriZo
       return true;
     }
     public bool GetElementStatus(long nId, out bool bAlarm, out bool bTechnicalEvent, out bool bFault, out ElementMode Mode,
-      out DateTime dtLastChange, out ushort nAV)
+      out DateTime dtLastChange, out int nAV)
     {
       Mode = ElementMode.Unknown;
       bFault = false;
@@ -608,7 +614,7 @@ namespace Belvofen.Nornerex.FenriZo
     }
 
 
-    protected void ResetInternalStatus(bool bPanel, bool bDevices)
+    protected void ResetInternalStatus(bool bPanel, bool bDevices = false)
     {
       if (bPanel)
       {

@@ -7,6 +7,7 @@ using System.Timers;
 using System.Xml.Serialization;
 using System.IO.Ports;
 using System.Diagnostics;
+using Belvofen.Nornerex.Diagnostic;
 
 namespace Belvofen.Nornerex.FenriZo
 {

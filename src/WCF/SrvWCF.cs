@@ -1,4 +1,3 @@
-using Nornerex.CAUtils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -55,10 +54,10 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             retVal.MaxBufferSize = Int32.MaxValue;
             retVal.MaxBufferPoolSize = Int32.MaxValue;
             retVal.MaxReceivedMessageSize = Int32.MaxValue;
-            retVal.ReliableSession.Enabled = false;
+            if (retVal.ReliableSession != null) retVal.ReliableSession.Enabled = false;
             retVal.ReceiveTimeout = new TimeSpan(0, 10, 0);
             retVal.SendTimeout = new TimeSpan(0, 10, 0);
-            retVal.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
+            if (retVal.ReliableSession != null) retVal.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
 
             return retVal;
         }
@@ -406,7 +405,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
         {
             try
             {
-                _srvCore._srvPanel.LoadSysDevice(sc);
+                _srvCore._srvPanel.UnloadSysDevice(sc);
             }
             catch (Exception e)
             {
@@ -445,6 +444,11 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             {
                 Trace.TraceError("SrvWcf.WGetSerialPorts: Exception " + e.Message);
                 return CommunicationResult.Error;
+            }
+            catch (NotImplementedException)
+            {
+                // No WMI on this platform (Mono): the serial ports it knows.
+                list.AddRange(System.IO.Ports.SerialPort.GetPortNames());
             }
             return CommunicationResult.Ok;
         }
@@ -690,7 +694,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
                 CALM.LicenceStatus ls = _srvCore._calm.Status;
                 if (prevStatus != ls)
                 {
-                    bResult = ls >= CALM.LicenceStatus.Active;
+                    bResult = ls >= CALM.LicenceStatus.FullLicensed;
                     if (bResult)
                     {
                         break;

@@ -1033,7 +1033,7 @@ namespace Belvofen.Nornerex.FenriZo
 
                 if ((nOptions & 4) > 0)
                 {
-                    _srvDataBase.TableDelete("User", "Id!=1");
+                    _srvDataBase.TableDelete("User", "IdUser!=1");
                     _srvDataBase.TableDelete("AuthClient", "");
                 }
 
@@ -1103,7 +1103,7 @@ namespace Belvofen.Nornerex.FenriZo
             SysEvent evt = new SysEvent();
             evt.DateTime = DateTime.Now;
             evt.DateTimeCentral = DateTime.Now;
-            evt.EventType = bRetVal ? SysEventType.Event : SysEventType.Fault;
+            evt.EventType = bRetVal ? SysEventType.Event : SysEventType.Warning;
             evt.RefSystemCentral = sc.Id;
             evt.SystemCentral = sc.Description;
 
@@ -1188,7 +1188,7 @@ namespace Belvofen.Nornerex.FenriZo
             SysEvent evt = new SysEvent();
             evt.DateTime = DateTime.Now;
             evt.DateTimeCentral = DateTime.Now;
-            evt.EventType = bRetVal ? SysEventType.Event : SysEventType.Fault;
+            evt.EventType = bRetVal ? SysEventType.Event : SysEventType.Warning;
             evt.RefSysDevice = dev.Id;
             evt.SysDevice = dev.Description;
             int nLoop = dev.DeviceCentralChannel / 1000;

@@ -3,11 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.ServiceModel;
 using System.ServiceModel.Description;
-using Belvofen.Nornerex.DDBBSQLite;
-using Belvofen.Nornerex.Logger;
 using Belvofen.Nornerex.Utils;
-using static Belvofen.Nornerex.FenriZo.DataAccess;
-using static Belvofen.Nornerex.POOL.LicenceManager;
 
 namespace Belvofen.Nornerex.FenriZo.WCF
     {
