@@ -219,10 +219,10 @@ namespace Belvofen
 					_serialPort.DiscardInBuffer();
 					_serialPort.Write(request, 0, request.Length);
 
-					DateTime tEnd = DateTime.Now.AddMilliseconds(_nReadTimeout);
+					DateTime tEnd = DateTime.UtcNow.AddMilliseconds(_nReadTimeout);
 					while (nGot < nExpected)
 					{
-						int nLeft = (int)(tEnd - DateTime.Now).TotalMilliseconds;
+						int nLeft = (int)(tEnd - DateTime.UtcNow).TotalMilliseconds;
 						if (nLeft <= 0) break;
 						_serialPort.ReadTimeout = nLeft;
 

@@ -78,7 +78,7 @@ namespace Belvofen
 			{
 				// Don't wait for the OS connect time-out (minutes) on an unreachable host
 				IAsyncResult ar = tcpClient.BeginConnect(ip, port, null, null);
-				if (!ar.AsyncWaitHandle.WaitOne(_nTimeOut))
+				if (!ar.AsyncWaitHandle.WaitOne(_nTimeOut > 0 ? _nTimeOut : Timeout.Infinite))
 					throw new TimeoutException("Connect to " + ip + ":" + port + " timed out");
 				tcpClient.EndConnect(ar);
 
@@ -178,7 +178,7 @@ namespace Belvofen
 				_nPendingId = id;
 				_nPendingUnit = unit;
 				_nPendingFunction = function;
-				_tSent = DateTime.Now;
+				_tSent = DateTime.UtcNow;
 			}
 
 			try
@@ -279,7 +279,7 @@ namespace Belvofen
 			}
 
 			byte[] data;
-			if ((function == 3 || function == 4) && pdu.Length >= 2)
+			if (function == 3 || function == 4)
 			{
 				// Register bytes after the byte count
 				data = new byte[Math.Min(pdu[1], pdu.Length - 2)];
@@ -304,7 +304,7 @@ namespace Belvofen
 			byte unit, function;
 			lock (_lock)
 			{
-				if (!_bPending || (DateTime.Now - _tSent).TotalMilliseconds < _nTimeOut) return;
+				if (!_bPending || (DateTime.UtcNow - _tSent).TotalMilliseconds < _nTimeOut) return;
 				_bPending = false;
 				id = _nPendingId;
 				unit = _nPendingUnit;

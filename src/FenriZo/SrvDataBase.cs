@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 using System.ServiceModel.Description;
@@ -319,6 +320,10 @@ namespace Belvofen.Nornerex.FenriZo
                 {
                     try
                     {
+                        // An open month is emptied below (Windows refuses to delete it; Linux would unlink it under its connection).
+                        lock (_dicDBData)
+                            if (_dicDBData.Values.Any(m => GetMonthDataBaseName(m.Year, m.Month) == filename))
+                                continue;
                         File.Delete(filename);
                     }
                     catch { }

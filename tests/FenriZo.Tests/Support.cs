@@ -75,7 +75,7 @@ namespace FenriZo.Tests
     }
 
     /// <summary>FenriZo run as the README says (mono-service ... FenriZo.exe SCM_SERVICE) in a folder of its own.</summary>
-    public sealed class Service : IDisposable
+    public class Service : IDisposable
     {
         public readonly string Dir;
         public readonly int Port;
