@@ -321,6 +321,12 @@ namespace Belvofen
 			lock (_lock)
 			{
 				if (!_bConnected || _tcpClient != tcpClient) return;
+				if (!_bPending)
+				{
+					// Idle: the next request finds the socket closed and reports the loss (Modbus closes on it)
+					tcpClient.Close();
+					return;
+				}
 				_bConnected = false;
 				_bPending = false;
 				id = _nPendingId;

@@ -35,6 +35,8 @@ namespace Belvofen.Nornerex.FenriZo.WCF
 
                 _host.Credentials.WindowsAuthentication.AllowAnonymousLogons = true;
                 _host.Open();
+                // Mono's ServiceHost.Open leaves an ambient transaction on this thread, which new SQLite connections would join.
+                System.Transactions.Transaction.Current = null;
 
                 _bRunning = true;
                 return true;

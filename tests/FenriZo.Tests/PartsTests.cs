@@ -1,8 +1,8 @@
 using System;
-using System.Data;
-using System.Data.SQLite;
+using System.Linq;
 using System.Globalization;
 using System.IO;
+using System.Transactions;
 using Belvofen.Nornerex.FenriZo;
 using Belvofen.Nornerex.Utils;
 using Xunit;
@@ -12,41 +12,28 @@ namespace FenriZo.Tests
     // The parts below the WCF service, through their own code.
     public class PartsTests
     {
-        static DataTable Select(string sDB, string sql)
-        {
-            using (var con = new SQLiteConnection("Data Source=" + sDB + ";"))
-            {
-                con.Open();
-                var table = new DataTable();
-                new SQLiteDataAdapter(new SQLiteCommand(sql, con)).Fill(table);
-                return table;
-            }
-        }
-
         [Fact]
         public void DataBase_CreatesTablesWithAdminAndTrialStart_AndUpgradesOldTables()
         {
             string sDir = Env.NewDir();
             string sConfig = Path.Combine(sDir, "NornerexConfigDB.dat");
             // An old config DB: SystemCentral without RefSysNode/SoftDisabled and no SysNode table.
-            using (var con = new SQLiteConnection("Data Source=" + sConfig + ";"))
-            {
-                con.Open();
-                new SQLiteCommand("CREATE TABLE SystemCentral (IdSystemCentral INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, SysDescription VARCHAR DEFAULT '');" +
-                    "INSERT INTO SystemCentral (SysDescription) VALUES ('Old panel');", con).ExecuteNonQuery();
-            }
+            Env.Sql(sConfig, "CREATE TABLE SystemCentral (IdSystemCentral INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, SysDescription VARCHAR DEFAULT '');" +
+                "INSERT INTO SystemCentral (SysDescription) VALUES ('Old panel');");
 
             var db = new SrvDataBase(Path.Combine(sDir, "NornerexDataDB.dat"), sConfig);
-            Assert.True(db.Start());
-            db.Stop();
+            // Mono's WCF client may leave an ambient transaction on this thread, which a new connection would join.
+            using (new TransactionScope(TransactionScopeOption.Suppress))
+            {
+                Assert.True(db.Start());
+                db.Stop();
+            }
 
-            DataTable sc = Select(sConfig, "SELECT * FROM SystemCentral");
-            Assert.Equal("Old panel", sc.Rows[0]["SysDescription"]);
-            Assert.Equal(0L, Convert.ToInt64(sc.Rows[0]["SoftDisabled"]));
-            long nNode = Convert.ToInt64(sc.Rows[0]["RefSysNode"]);
-            Assert.Equal("Old panel", Select(sConfig, "SELECT Description FROM SysNode WHERE Id=" + nNode).Rows[0][0]);
-            Assert.Equal("nornerex", Select(sConfig, "SELECT Name FROM User WHERE IdUser=1").Rows[0][0]);
-            string sStart = Crypto.DecryptingString(Select(sConfig, "SELECT Value FROM Variable WHERE Var='CALMStartDT'").Rows[0][0].ToString());
+            string[] sc = Env.Sql(sConfig, "SELECT SysDescription, SoftDisabled, RefSysNode FROM SystemCentral")[0].Split('|');
+            Assert.Equal(new[] { "Old panel", "0" }, sc.Take(2));
+            Assert.Equal("Old panel", Env.Sql(sConfig, "SELECT Description FROM SysNode WHERE Id=" + sc[2])[0]);
+            Assert.Equal("nornerex", Env.Sql(sConfig, "SELECT Name FROM User WHERE IdUser=1")[0]);
+            string sStart = Crypto.DecryptingString(Env.Sql(sConfig, "SELECT Value FROM Variable WHERE Var='CALMStartDT'")[0]);
             Assert.InRange(DateTime.Parse(sStart, CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-5), DateTime.Now);
             Assert.True(File.Exists(Path.Combine(sDir, DateTime.Now.ToString("'NornerexDataDB_'yyyyMM'.dat'"))));
         }

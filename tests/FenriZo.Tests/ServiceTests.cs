@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -20,15 +19,11 @@ namespace FenriZo.Tests
 
         static void OldEventDatabase(string sDir)
         {
-            using (var con = new SQLiteConnection("Data Source=" + Path.Combine(sDir, "NornerexDataDB.dat") + ";"))
-            {
-                con.Open();
-                new SQLiteCommand("CREATE TABLE SysEvent (IdSysEvent INTEGER PRIMARY KEY, EventDateTime DATETIME, EventDateTimeCentral DATETIME," +
-                    " EventType INTEGER, EventDescription VARCHAR, EventDetails VARCHAR, refSystemCentral INTEGER, SystemCentral VARCHAR," +
-                    " refSysArea INTEGER, SysArea VARCHAR, refSysDevGroup INTEGER, SysDevGroup VARCHAR, refSysDevice INTEGER, SysDevice VARCHAR," +
-                    " Location VARCHAR, AckBy VARCHAR, AckAt DATETIME, AuxConfig VARCHAR);" +
-                    "INSERT INTO SysEvent (EventDateTime, EventType, EventDescription, SystemCentral) VALUES ('2025-03-15 10:00:00', 1, 'Old alarm', 'P1');", con).ExecuteNonQuery();
-            }
+            Env.Sql(Path.Combine(sDir, "NornerexDataDB.dat"), "CREATE TABLE SysEvent (IdSysEvent INTEGER PRIMARY KEY, EventDateTime DATETIME, EventDateTimeCentral DATETIME," +
+                " EventType INTEGER, EventDescription VARCHAR, EventDetails VARCHAR, refSystemCentral INTEGER, SystemCentral VARCHAR," +
+                " refSysArea INTEGER, SysArea VARCHAR, refSysDevGroup INTEGER, SysDevGroup VARCHAR, refSysDevice INTEGER, SysDevice VARCHAR," +
+                " Location VARCHAR, AckBy VARCHAR, AckAt DATETIME, AuxConfig VARCHAR);" +
+                "INSERT INTO SysEvent (EventDateTime, EventType, EventDescription, SystemCentral) VALUES ('2025-03-15 10:00:00', 1, 'Old alarm', 'P1');");
         }
     }
 

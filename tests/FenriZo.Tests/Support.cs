@@ -39,17 +39,28 @@ namespace FenriZo.Tests
             return nPort;
         }
 
-        public static string Run(string sFile, string sArgs, string sPath = null)
+        public static string Run(string sFile, string sArgs, string sPath = null, string sPreload = null)
         {
             var psi = new ProcessStartInfo(sFile, sArgs) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["LANG"] = "en_US.UTF-8";
             if (sPath != null) psi.EnvironmentVariables["PATH"] = sPath + ":" + psi.EnvironmentVariables["PATH"];
+            if (sPreload != null) psi.EnvironmentVariables["LD_PRELOAD"] = sPreload;
             using (var p = Process.Start(psi))
             {
                 string sOut = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit();
                 return sOut;
             }
+        }
+
+        /// <summary>SQL on a database file from another process (python3's sqlite3): rows of a SELECT as "a|b" lines.</summary>
+        public static string[] Sql(string sDB, string sql)
+        {
+            string sScript = Path.Combine(Path.GetTempPath(), "fenrizo-sql.py");
+            File.WriteAllText(sScript, "import sqlite3, sys\nc = sqlite3.connect(sys.argv[1])\n" +
+                "if sys.argv[2].upper().startswith('SELECT'):\n    print('\\n'.join('|'.join(map(str, r)) for r in c.execute(sys.argv[2])))\n" +
+                "else:\n    c.executescript(sys.argv[2])\n");
+            return Run("python3", sScript + " \"" + sDB + "\" \"" + sql + "\"").TrimEnd('\n').Split('\n');
         }
 
         public static T WaitFor<T>(Func<T> get, Func<T, bool> ok, int nSeconds = 30)
@@ -85,7 +96,7 @@ namespace FenriZo.Tests
 
         public Service() : this(null) { }
 
-        internal Service(Action<string> prepare, int nPort = 7740)
+        internal Service(Action<string> prepare, int nPort = 7740, string sPreload = null)
         {
             Dir = Path.Combine(Env.NewDir(), "svc");
             Directory.CreateDirectory(Dir);
@@ -100,7 +111,7 @@ namespace FenriZo.Tests
             prepare?.Invoke(Dir);
             Port = nPort;
             _sLock = Path.Combine(Dir, "..", "lock");
-            Env.Run("mono-service", "-l:" + _sLock + " -d:" + Dir + " " + Path.Combine(Dir, "FenriZo.exe") + " SCM_SERVICE");
+            Env.Run("mono-service", "-l:" + _sLock + " -d:" + Dir + " " + Path.Combine(Dir, "FenriZo.exe") + " SCM_SERVICE", null, sPreload);
             Env.WaitFor(() => PortOpen(Port), b => b, 60);
             var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, SendTimeout = TimeSpan.FromMinutes(2) };
             Client = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(CallBacks), binding,
