@@ -264,29 +264,13 @@ namespace Belvofen
 				}
 				if ((buf[1] & 0x80) != 0)
 				{
-					_sLastError = "Exception " + buf[2] + ": " + ExceptionText(buf[2]);
+					_sLastError = "Exception " + buf[2] + " from the slave!";
 					return ResException;
 				}
 
 				reply = buf;
 				return ResOk;
 			}
-		}
-
-		private static string ExceptionText(byte code)
-		{
-			switch (code)
-			{
-				case 1: return "Illegal function!";
-				case 2: return "Illegal data address!";
-				case 3: return "Illegal data value!";
-				case 4: return "Slave device failure!";
-				case 5: return "Acknowledge!";
-				case 6: return "Slave device busy!";
-				case 10: return "Gateway path unavailable!";
-				case 11: return "Gateway target device failed to respond!";
-			}
-			return "Unknown exception!";
 		}
 
 		#endregion

@@ -39,6 +39,23 @@ namespace FenriZo.Tests
         }
 
         [Fact]
+        public void DebugToFile_WritesTracesAndRotatesPast20MB()
+        {
+            string sFile = Path.Combine(Env.NewDir(), "debug.log");
+            var listener = new TraceListnerBase();
+            var debug = new SrvDebugToFile(listener, sFile);
+            Assert.True(debug.Start());
+            listener.WriteLine("first line");
+            Assert.Contains(" - first line", File.ReadAllText(sFile));
+            listener.WriteLine(new string('x', 21 * 1024 * 1024));
+            listener.WriteLine("after rotation");
+            debug.Stop();
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(sFile), "debug_*.log"));
+            Assert.DoesNotContain("first line", File.ReadAllText(sFile));
+            Assert.Contains(" - after rotation", File.ReadAllText(sFile));
+        }
+
+        [Fact]
         public void Crypto_RoundTrip()
         {
             string sSecret = Crypto.EncryptingString("2026-12-10 14:00:00");
