@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Belvofen;
 using Belvofen.Nornerex.FenriZo;
 using Belvofen.Nornerex.FenriZo.WCF;
@@ -35,7 +36,12 @@ namespace FenriZo.Tests
                 // Exception reply: 126 registers is more than a request may ask.
                 Assert.False(modbus.SendFc3(1, 0, 126, out values));
                 Assert.Equal("Illegal data adress!", modbus.LastError);
-                modbus.Close();
+
+                // The slave goes away while idle: the next request fails and Modbus closes, so a panel reconnects.
+                panel.Dispose();
+                Thread.Sleep(500);
+                Assert.False(modbus.SendFc3(1, 0x20, 1, out values));
+                Assert.False(modbus.Connected);
             }
 
             // A slave that accepts the connection and never answers.
