@@ -146,7 +146,7 @@ namespace Belvofen.Nornerex.FenriZo
         // ****************************************************************
         private string GetMonthDataBaseName(int nYear, int nMonth)
         {
-            int nIndex = _sDBData.IndexOf(".");
+            int nIndex = _sDBData.LastIndexOf(".");
             string s = string.Format("{0}_{1}{2:00}.{3}",
                 _sDBData.Substring(0, nIndex), nYear, nMonth,
                 _sDBData.Substring(nIndex + 1));
@@ -311,7 +311,7 @@ namespace Belvofen.Nornerex.FenriZo
             try
             {
                 string s = Path.GetFileName(_sDBData);
-                int index = s.IndexOf(".");
+                int index = s.LastIndexOf(".");
                 string filepattern =
                     String.Format("{0}_*.{1}", s.Substring(0, index), s.Substring(index + 1));
                 var files = Directory.EnumerateFiles(Path.GetDirectoryName(_sDBData),

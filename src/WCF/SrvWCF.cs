@@ -56,6 +56,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             retVal.MaxBufferSize = Int32.MaxValue;
             retVal.MaxBufferPoolSize = Int32.MaxValue;
             retVal.MaxReceivedMessageSize = Int32.MaxValue;
+            retVal.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
             if (retVal.ReliableSession != null) retVal.ReliableSession.Enabled = false;
             retVal.ReceiveTimeout = new TimeSpan(0, 10, 0);
             retVal.SendTimeout = new TimeSpan(0, 10, 0);
@@ -168,7 +169,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
                 string sFilePath = sPath;
                 if (sPath.StartsWith(@"Maps\") || sPath.StartsWith(@"Backup\")) sFilePath = _srvCore._sBasePath + "\\" + sPath;
 
-                retVal = File.OpenRead(sFilePath);
+                retVal = new MemoryStream(File.ReadAllBytes(sFilePath));
             }
             catch (Exception e)
             {

@@ -153,6 +153,11 @@ namespace FenriZo.Tests
             Assert.True(leds.SoundersOn);
             Assert.False(leds.GeneralFault);
             _p.Addressable.Set("holding", 0x20, 0);
+            // The conventional panel's second sounder circuit at 0 is a fault, as the first one's is.
+            _p.Conventional.Set("holding", 11, 0);
+            Assert.True(Env.WaitFor(() => { SystemCentralLedStatus s; _c.WGetSystemCentralLedStatus(_p.ScConventional.Id, out s); return s; }, s => s.GeneralFault).GeneralFault);
+            _p.Conventional.Set("holding", 11, 1);
+            Assert.Equal(SystemCentralStatus.Ok, Env.WaitFor(() => _p.PanelStatus(_p.ScConventional.Id), s => s == SystemCentralStatus.Ok));
 
             List<SystemCentral> panels;
             Assert.Equal(CommunicationResult.Ok, _c.WGetSystemsCentralStatus(out panels));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using Belvofen;
 using Belvofen.Nornerex.FenriZo;
 using Belvofen.Nornerex.FenriZo.WCF;
@@ -224,21 +223,28 @@ namespace FenriZo.Tests
         [Fact]
         public void Files_PutAndGetUnderMaps()
         {
-            byte[] data = Encoding.ASCII.GetBytes("PNG map bytes");
-            Assert.Equal(CommunicationResult.Error, _c.WPutFile(new MemoryStream(data)));
-            Assert.Equal(CommunicationResult.Ok, _c.WPutFileName(@"Maps\plan.png"));
-            Assert.Equal(CommunicationResult.Ok, _c.WPutFile(new MemoryStream(data)));
-            var ms = new MemoryStream();
-            _c.WGetFile(@"Maps\plan.png").CopyTo(ms);
-            Assert.Equal(data, ms.ToArray());
+            Assert.Equal(CommunicationResult.Error, _c.WPutFile(new MemoryStream(new byte[1])));
+            // A map of tens of KB, then a new version of the same map once it has been fetched.
+            foreach (byte b in new byte[] { 1, 2 })
+            {
+                byte[] data = Enumerable.Repeat(b, 70000).ToArray();
+                Assert.Equal(CommunicationResult.Ok, _c.WPutFileName(@"Maps\plan.png"));
+                Assert.Equal(CommunicationResult.Ok, _c.WPutFile(new MemoryStream(data)));
+                var ms = new MemoryStream();
+                _c.WGetFile(@"Maps\plan.png").CopyTo(ms);
+                Assert.Equal(data, ms.ToArray());
+            }
         }
 
         [Fact]
         public void BackupRestoreAndFactoryReset()
         {
-            // On a service of its own: restoring deletes every event.
-            using (var srv = new Service(null, Env.FreePort()))
+            // On a service of its own: restoring deletes every event, also the months it has not opened.
+            using (var srv = new Service(sDir => File.WriteAllText(sDir + "\\NornerexDataDB_202501.dat", ""), Env.FreePort()))
+            {
                 BackupRestoreAndFactoryResetOn(srv.Client);
+                Assert.False(File.Exists(srv.File("NornerexDataDB_202501.dat")));
+            }
         }
 
         static void BackupRestoreAndFactoryResetOn(ISrvWCF _c)

@@ -98,7 +98,7 @@ namespace FenriZo.Tests
 
         internal Service(Action<string> prepare, int nPort = 7740, string sPreload = null)
         {
-            Dir = Path.Combine(Env.NewDir(), "svc");
+            Dir = Path.Combine(Env.NewDir(), "svc.1");   // a dot in the service's folder, as in a user folder such as j.doe
             Directory.CreateDirectory(Dir);
             foreach (string f in Directory.GetFiles(Env.FenriZoDir))
                 System.IO.File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
@@ -113,7 +113,7 @@ namespace FenriZo.Tests
             _sLock = Path.Combine(Dir, "..", "lock");
             Env.Run("mono-service", "-l:" + _sLock + " -d:" + Dir + " " + Path.Combine(Dir, "FenriZo.exe") + " SCM_SERVICE", null, sPreload);
             Env.WaitFor(() => PortOpen(Port), b => b, 60);
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, SendTimeout = TimeSpan.FromMinutes(2) };
+            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max, SendTimeout = TimeSpan.FromMinutes(2) };
             Client = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(CallBacks), binding,
                 new EndpointAddress("net.tcp://localhost:" + Port + "/NornerexService")).CreateChannel();
             Assert.Equal(CommunicationResult.Ok, Client.WSubscribeCallBacks(Guid.NewGuid().ToString()));

@@ -343,7 +343,7 @@ namespace Belvofen.Nornerex.FenriZo
             bool bSoundersDisabled = by1 == 1 || by2 == 1;
             byte b1 = Convert.ToByte(buffer[4] & 0xFF);
             byte b2 = Convert.ToByte(buffer[5] & 0xFF);
-            bool bPCBSoundersFault = b1 == 2 || b1 == 0 || b1 == 2 || b2 == 2;
+            bool bPCBSoundersFault = b1 == 2 || b1 == 0 || b2 == 0 || b2 == 2;
 
             /* Get element numbers */
             int nZones = 0;
