@@ -56,6 +56,13 @@ namespace FenriZo.Tests
             return sc.Status;
         }
 
+        internal SystemCentralLedStatus LedStatus(long nId)
+        {
+            SystemCentralLedStatus leds;
+            C.WGetSystemCentralLedStatus(nId, out leds);
+            return leds;
+        }
+
         internal SysDeviceStatus DeviceStatus(long nId)
         {
             SysDeviceExt sdx;
@@ -149,13 +156,13 @@ namespace FenriZo.Tests
         public void Status_OfPanelsLedsDevicesZonesAndAreas()
         {
             _p.Addressable.Set("holding", 0x20, 0x02);   // sounders on
-            SystemCentralLedStatus leds = Env.WaitFor(() => { SystemCentralLedStatus s; _c.WGetSystemCentralLedStatus(_p.ScAddressable.Id, out s); return s; }, s => s.SoundersOn);
+            SystemCentralLedStatus leds = Env.WaitFor(() => _p.LedStatus(_p.ScAddressable.Id), s => s.SoundersOn);
             Assert.True(leds.SoundersOn);
             Assert.False(leds.GeneralFault);
             _p.Addressable.Set("holding", 0x20, 0);
             // The conventional panel's second sounder circuit at 0 is a fault, as the first one's is.
             _p.Conventional.Set("holding", 11, 0);
-            Assert.True(Env.WaitFor(() => { SystemCentralLedStatus s; _c.WGetSystemCentralLedStatus(_p.ScConventional.Id, out s); return s; }, s => s.GeneralFault).GeneralFault);
+            Assert.True(Env.WaitFor(() => _p.LedStatus(_p.ScConventional.Id), s => s.GeneralFault).GeneralFault);
             _p.Conventional.Set("holding", 11, 1);
             Assert.Equal(SystemCentralStatus.Ok, Env.WaitFor(() => _p.PanelStatus(_p.ScConventional.Id), s => s == SystemCentralStatus.Ok));
 
