@@ -644,6 +644,7 @@ namespace Belvofen.Nornerex.FenriZo
           ed.Alarm = false;
           ed.Fault = false;
           ed.LastChange = DateTime.Now;
+          _dicAreaData[nKey] = ed;
         }
         foreach (int nKey in new List<int>(_dicZoneData.Keys))
         {
@@ -652,6 +653,7 @@ namespace Belvofen.Nornerex.FenriZo
           ed.Alarm = false;
           ed.Fault = false;
           ed.LastChange = DateTime.Now;
+          _dicZoneData[nKey] = ed;
         }
       }
       if (bDevices)

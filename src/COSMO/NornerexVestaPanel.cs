@@ -503,8 +503,8 @@ namespace Belvofen.Nornerex.FenriZo
             bNewPCBSoundersFault = _bsPCBSoundersFault.Status;
             if (Values.Length >= 5)
             {
-                byte byPCBFault0 = Convert.ToByte(Values[3]);
-                byte byPCBFault1 = Convert.ToByte(Values[4]);
+                byte byPCBFault0 = Convert.ToByte(Values[3] & 0xFF);
+                byte byPCBFault1 = Convert.ToByte(Values[4] & 0xFF);
                 bNewPCBSoundersFault = (byPCBFault0 > 0 || byPCBFault1 > 0);
                 _byPCBFaultValue[0] = byPCBFault0;
                 _byPCBFaultValue[1] = byPCBFault1;
@@ -531,7 +531,7 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 for (int n = 0; n < 32; n++)
                 {
-                    byte byLoopFaultValue = Convert.ToByte(Values[n]);
+                    byte byLoopFaultValue = Convert.ToByte(Values[n] & 0xFF);
                     if (byLoopFaultValue != _byLoopFaultValue[n])
                         bNewLoopFaultValues = true;
                     _byLoopFaultValue[n] = byLoopFaultValue;
@@ -807,7 +807,7 @@ namespace Belvofen.Nornerex.FenriZo
                 {
                     if (nElements[n] >= ar.Last)
                     {
-                        if (nElements[n] - ar.First > nMaxRange)
+                        if (nElements[n] - ar.First >= nMaxRange)
                         {
                             listAddressRanges.Add(ar);
                             ar = new AddressRange();

@@ -32,6 +32,8 @@ namespace FenriZo.Tests
             // Area commands go to the first panel online in the area's node: the Vesta has its node to itself.
             c.WInsertSysNode(new SysNode { Description = "Vesta site" }, out nNodeVesta, Admin);
             AreaVesta = Insert(new SysArea { RefSysNode = nNodeVesta, Number = 2, Description = "Area 2" });
+            // Areas 2 to 127 are more than one read may ask for (125 registers).
+            Insert(new SysArea { RefSysNode = nNodeVesta, Number = 127, Description = "Area 127" });
             ScAddressable = Insert(new SystemCentral { RefSysNode = nNode, PanelType = (int)SystemCentralType.Addressable, Description = "Addressable", Address = "1", ModbusAddress = "1",
                 CommType = SystemCentralCommType.TCP, TCPCommsParam = "127.0.0.1," + Addressable.Port, CommTimeOut = 1000 });
             ScVesta = Insert(new SystemCentral { RefSysNode = nNodeVesta, PanelType = (int)SystemCentralType.Vesta, Description = "Vesta", Address = "2", ModbusAddress = "1",
@@ -103,8 +105,13 @@ namespace FenriZo.Tests
 
         List<SysEvent> EventsOf(long nDevice)
         {
+            return Events("refSysDevice=" + nDevice);
+        }
+
+        List<SysEvent> Events(string sFilter)
+        {
             List<SysEvent> list;
-            _c.WQuerySysEvent(DateTime.Now.Year, DateTime.Now.Month, "refSysDevice=" + nDevice, out list);
+            _c.WQuerySysEvent(DateTime.Now.Year, DateTime.Now.Month, sFilter, out list);
             return list;
         }
 
@@ -138,6 +145,22 @@ namespace FenriZo.Tests
                 _p.Conventional.Set("holding", 0x10, 3);
             }
             Assert.Equal(SysDeviceStatus.Ok, Env.WaitFor(() => _p.DeviceStatus(_p.DevAddressable.Id), s => s == SysDeviceStatus.Ok));
+        }
+
+        [Fact]
+        public void Monitoring_VestaLoopFaultIsReported()
+        {
+            // Loop 1 disconnected (bit 2), in a register whose high byte is set too.
+            _p.Vesta.Set("input", 0x50, 0x0104);
+            try
+            {
+                Assert.NotEmpty(Env.WaitFor(() => Events("refSystemCentral=" + _p.ScVesta.Id + " AND EventDescription='Loop Fault'"), l => l.Count > 0));
+            }
+            finally
+            {
+                _p.Vesta.Set("input", 0x50, 0);
+            }
+            Assert.Equal(SystemCentralStatus.Ok, Env.WaitFor(() => _p.PanelStatus(_p.ScVesta.Id), s => s == SystemCentralStatus.Ok));
         }
 
         [Fact]
@@ -229,6 +252,39 @@ namespace FenriZo.Tests
             List<SysEvent> evts;
             _c.WQuerySysEvent(DateTime.Now.Year, DateTime.Now.Month, "refSystemCentral=" + _p.ScAddressable.Id, out evts);
             Assert.Contains(evts, e => e.Description == "inRESET" && e.Details == "inRESET by user");
+        }
+
+        [Fact]
+        public void Commands_ResetReportsAgainWhatThePanelStillShows()
+        {
+            // Still there after a reset: a general fault on the addressable and the conventional panel, area 2 in test and zone 3 disabled on the Vesta.
+            string[] filters = { "refSystemCentral=" + _p.ScAddressable.Id + " AND EventDescription='General Fault'",
+                "refSystemCentral=" + _p.ScConventional.Id + " AND EventDescription='General Fault'",
+                "refSysArea=" + _p.AreaVesta.Id + " AND EventDescription='TEST'", "refSysDevGroup=" + _p.ZoneVesta.Id + " AND EventDescription='DISABLED'" };
+            int[] before = filters.Select(f => Events(f).Count).ToArray();
+            _p.Addressable.Set("holding", 0x21, 0x01);
+            _p.Conventional.Set("holding", 11, 0);
+            _p.Vesta.Set("input", 0x101, 0x08);
+            _p.Vesta.Set("input", 0x202, 0x04);
+            try
+            {
+                for (int i = 0; i < filters.Length; i++)
+                    Assert.True(Env.WaitFor(() => Events(filters[i]).Count, n => n > before[i]) > before[i], filters[i]);
+                bool bOK;
+                foreach (SystemCentral sc in new[] { _p.ScAddressable, _p.ScVesta, _p.ScConventional })
+                    Assert.Equal(CommunicationResult.Ok, _c.WSystemCentralCommand(sc, SystemCentralCmd.Reset, Admin, out bOK));
+                for (int i = 0; i < filters.Length; i++)
+                    Assert.True(Env.WaitFor(() => Events(filters[i]).Count, n => n > before[i] + 1) > before[i] + 1, filters[i]);
+            }
+            finally
+            {
+                _p.Addressable.Set("holding", 0x21, 0);
+                _p.Conventional.Set("holding", 11, 1);
+                _p.Vesta.Set("input", 0x101, 0);
+                _p.Vesta.Set("input", 0x202, 0);
+            }
+            foreach (SystemCentral sc in new[] { _p.ScAddressable, _p.ScVesta, _p.ScConventional })
+                Assert.Equal(SystemCentralStatus.Ok, Env.WaitFor(() => _p.PanelStatus(sc.Id), s => s == SystemCentralStatus.Ok));
         }
     }
 }

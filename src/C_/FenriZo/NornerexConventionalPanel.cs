@@ -42,6 +42,10 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 PoolPanelStats(false,ref lPanelEvents);
             }
+            if (lPanelEvents.Count > 0)
+            {
+                InvokeOnEventPanelChangedStatus(_nId, lPanelEvents);
+            }
             
             return result;
         }

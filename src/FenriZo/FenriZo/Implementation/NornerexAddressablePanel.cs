@@ -55,6 +55,8 @@ namespace Belvofen.Nornerex.FenriZo
             List<PanelEvent> lPanelEvents = new List<PanelEvent>();
             if (_nPoolingPanelStatus > 0)
                 PoolPanelStats(false, ref lPanelEvents);
+            if (lPanelEvents.Count > 0)
+                InvokeOnEventPanelChangedStatus(_nId, lPanelEvents);
 
             return bRet;
         }
@@ -601,8 +603,8 @@ namespace Belvofen.Nornerex.FenriZo
                 {
                     // Has any or both value for pcb fault
                     int iDelta = (nRegister == 0x25) ? 1 : 0;
-                    byte byPCBFaultValueA = Convert.ToByte(lRetValues[iDelta]);
-                    byte byPCBFaultValueB = Convert.ToByte(lRetValues[iDelta + 1]);
+                    byte byPCBFaultValueA = Convert.ToByte(lRetValues[iDelta] & 0xFF);
+                    byte byPCBFaultValueB = Convert.ToByte(lRetValues[iDelta + 1] & 0xFF);
                     if (byPCBFaultValueA != _byPCBFaultValue[0])
                     {
                         lPanelEvents.Add(PanelEvent.PCBSoundersFault);
@@ -633,7 +635,7 @@ namespace Belvofen.Nornerex.FenriZo
                 for (int nI = 0; nI < 8; nI++)
                 {
                     // Has value for loop fault
-                    byte byLoopFaultValue = Convert.ToByte(lRetValues[nI]);
+                    byte byLoopFaultValue = Convert.ToByte(lRetValues[nI] & 0xFF);
                     if (byLoopFaultValue != _byLoopFaultValue[nI])
                     {
                         bChangesInGeneralStatus = true;
