@@ -40,48 +40,56 @@ namespace Belvofen.Nornerex.FenriZo
 
                 foreach (SystemCentral sc in systemCentralList)
                 {
-                    if (sc.PanelType == (int)SystemCentralType.Conventional)
+                    try
                     {
-                        if (nLoadedConventionalPanelsCount + 1 <= nMaxConventionalPanelCount)
+                        if (sc.PanelType == (int)SystemCentralType.Conventional)
                         {
-                            LoadSystemCentral(sc);
-                            ++nLoadedConventionalPanelsCount;
-                        }
-                        else
-                        {
-                            Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed convetional panels reached. Not loading: " + sc.Description);
-                        }
-                    }
-                    else
-                    {
-                        if (nLoadedSystemCentralCount + 1 <= nMaxSystemCentralCount)
-                        {
-                            bool bLoadPanel = true;
-
-                            // One Vesta panel is equal to two loops
-                            if (sc.Loops > 2)
-                            {
-                                if (nMaxLoopCount - (sc.Loops-2) < 0)
-                                {
-                                    bLoadPanel = false;
-                                    Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed loops reached. Not loading: " + sc.Description);
-                                }
-                                else
-                                {
-                                    nMaxLoopCount -= (sc.Loops - 2);
-                                }
-                            }
-
-                            if (bLoadPanel)
+                            if (nLoadedConventionalPanelsCount + 1 <= nMaxConventionalPanelCount)
                             {
                                 LoadSystemCentral(sc);
-                                ++nLoadedSystemCentralCount;
+                                ++nLoadedConventionalPanelsCount;
+                            }
+                            else
+                            {
+                                Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed convetional panels reached. Not loading: " + sc.Description);
                             }
                         }
                         else
                         {
-                            Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed panels reached. Not loading: " + sc.Description);
+                            if (nLoadedSystemCentralCount + 1 <= nMaxSystemCentralCount)
+                            {
+                                bool bLoadPanel = true;
+
+                                // One Vesta panel is equal to two loops
+                                if (sc.Loops > 2)
+                                {
+                                    if (nMaxLoopCount - (sc.Loops-2) < 0)
+                                    {
+                                        bLoadPanel = false;
+                                        Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed loops reached. Not loading: " + sc.Description);
+                                    }
+                                    else
+                                    {
+                                        nMaxLoopCount -= (sc.Loops - 2);
+                                    }
+                                }
+
+                                if (bLoadPanel)
+                                {
+                                    LoadSystemCentral(sc);
+                                    ++nLoadedSystemCentralCount;
+                                }
+                            }
+                            else
+                            {
+                                Trace.TraceInformation("SrvPanel.Start: Maximum number of allowed panels reached. Not loading: " + sc.Description);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A panel that cannot be loaded does not keep the others from loading.
+                        Trace.TraceError("SrvPanel.Start: Unable to load panel " + sc.Description + ": " + ex.Message);
                     }
                 }
                 _bRunning = true;
@@ -101,7 +109,10 @@ namespace Belvofen.Nornerex.FenriZo
                 UnloadSystemCentral(nPanelId);
             }
 
-            _nornerexPanels.Clear();
+            lock (_nornerexPanels)
+            {
+                _nornerexPanels.Clear();
+            }
 
             _bRunning = false;
             return true;
@@ -155,7 +166,10 @@ namespace Belvofen.Nornerex.FenriZo
             nornerexPanel.OnEventElementsChangedStatus += new NornerexPanel.EventElementChangedStatus_Delegate(OnEventElementsChangedStatus);
             nornerexPanel.OnEventPanelChangedStatus += new NornerexPanel.EventPanelChangedStatus_Delegate(OnEventPanelChangedStatus);
 
-            _nornerexPanels[sc.Id] = nornerexPanel;
+            lock (_nornerexPanels)
+            {
+                _nornerexPanels[sc.Id] = nornerexPanel;
+            }
 
             List<SysArea> sysAreaList;
             _srvCore.QuerySysArea("RefSysNode=" + sc.RefSysNode.ToString(), out sysAreaList);
@@ -257,7 +271,10 @@ namespace Belvofen.Nornerex.FenriZo
 
                 GenerateSysEvent(0, nId, 0, 0, Properties.Resources.SrvPanel_ProcessStopDesc, Properties.Resources.SrvPanel_ProcessStopDetails, SysEventType.Event);
 
-                _nornerexPanels.Remove(nId);
+                lock (_nornerexPanels)
+                {
+                    _nornerexPanels.Remove(nId);
+                }
             }
         }
 

@@ -165,6 +165,9 @@ namespace Belvofen.Nornerex.Utils
             
             TableProperties tableTmp = new TableProperties(mytable.Name + "TMP", mytable.Columns);
 
+            // Todo en una transacción: si falla un paso, la tabla queda como estaba y no queda la temporal.
+            using SQLiteTransaction transaction = db.BeginTransaction();
+
             // Cre la tabla temporal
             if (!CreateTable(db, tableTmp, false))
             {
@@ -200,6 +203,7 @@ namespace Belvofen.Nornerex.Utils
             {
                 return false;
             }
+            transaction.Commit();
 
             timer.Stop();
             Trace.TraceInformation("TableManagement.UpdateTable: Update table '" + mytable.Name + "' in " + timer.ElapsedMilliseconds.ToString() +" ms.");     
@@ -548,7 +552,6 @@ namespace Belvofen.Nornerex.Utils
 
             Trace.TraceInformation("TableManagement.CopyValuesFromTable: Copy values from table '" + tableOrg.Name +"' to table '" + tableDest.Name + ".");
             Stopwatch timer = Stopwatch.StartNew();
-            SQLiteTransaction transaction = db.BeginTransaction();
 
             string sqlSelect = "SELECT * FROM " + tableOrg.Name;
             DataTable dt = new DataTable();
@@ -556,6 +559,7 @@ namespace Belvofen.Nornerex.Utils
             SQLiteDataAdapter adap = new SQLiteDataAdapter();
             adap.SelectCommand = cmd;
             adap.Fill(dt);
+            SQLiteTransaction transaction = db.BeginTransaction();
 
             sqlSelect = "INSERT INTO " + tableDest.Name + "(";
 
@@ -584,7 +588,7 @@ namespace Belvofen.Nornerex.Utils
                     for (int i = 0; i < tableDest.Columns.Count; i++)
                     {
                         ColumnProperties c = tableDest.Columns[i];
-                        string columnName = ParseName(c.Name);
+                        string columnName = c.Name;
                         if (!isFirst)
                         {
                             strsqlVals += ",";
@@ -600,7 +604,9 @@ namespace Belvofen.Nornerex.Utils
 
                         if (c.Type == DataType.DateTime)
                         {
-                            strsqlVals += c.UseMilleseconds ? ConvertToDateTimeMilliseconds(val, c.Default) : ConvertToDateTime(val, c.Default);
+                            // Sin valor por defecto, una fecha vacía se guarda NULL.
+                            string sDefault = c.Default.Length > 0 ? c.Default : "NULL";
+                            strsqlVals += c.UseMilleseconds ? ConvertToDateTimeMilliseconds(val, sDefault) : ConvertToDateTime(val, sDefault);
                         }
                         else if (c.Type == DataType.Double)
                         {
@@ -623,6 +629,7 @@ namespace Belvofen.Nornerex.Utils
                 catch (Exception e)
                 {
                     Trace.TraceError("TableManagement.CopyValuesFromTable: " + e.Message);
+                    transaction.Dispose();
                     return false;
                 }
             }

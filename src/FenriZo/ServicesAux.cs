@@ -13,7 +13,8 @@ namespace Belvofen.Nornerex.FenriZo
     {
         public void Install(string sSrvName, List<string> lArgs)
         {
-            string sBinPath = Assembly.GetEntryAssembly().Location + " SCM_SERVICE";
+            // The executable quoted inside the image path, so that a folder with spaces is not split.
+            string sBinPath = "\\\"" + Assembly.GetEntryAssembly().Location + "\\\" SCM_SERVICE";
             if (lArgs.Count > 0)
             {
                 sBinPath += " " + String.Join(" ", lArgs);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -14,7 +15,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
     class SrvWCF : ISrvWCF
     {
         private ServiceHost _host;
-        private Dictionary<string, ISrvWCFCallBack> _dicCBRegistered = new Dictionary<string, ISrvWCFCallBack>();
+        private ConcurrentDictionary<string, ISrvWCFCallBack> _dicCBRegistered = new ConcurrentDictionary<string, ISrvWCFCallBack>();
         private SrvCore _srvCore;
         private bool _bRunning;
         private string _sNextPutFileName = "";
@@ -91,7 +92,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             }
             foreach (string s in lstDel)
             {
-                _dicCBRegistered.Remove(s);
+                _dicCBRegistered.TryRemove(s, out _);
             }
         }
         internal void CallBackResetSystemCentral(SystemCentral sc)
@@ -111,7 +112,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             }
             foreach (string s in lstDel)
             {
-                _dicCBRegistered.Remove(s);
+                _dicCBRegistered.TryRemove(s, out _);
             }
         }
         #region Callback WCF
@@ -122,7 +123,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
         }
         public CommunicationResult WUnsubscribeCallBacks(String guid)
         {
-            _dicCBRegistered.Remove(guid);
+            _dicCBRegistered.TryRemove(guid, out _);
             return CommunicationResult.Ok;
         }
         public CommunicationResult WKeepAlive(String guid)
@@ -168,6 +169,8 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             {
                 string sFilePath = sPath;
                 if (sPath.StartsWith(@"Maps\") || sPath.StartsWith(@"Backup\")) sFilePath = _srvCore._sBasePath + "\\" + sPath;
+                // Only files inside the service folder.
+                if (!Path.GetFullPath(sFilePath).StartsWith(_srvCore._sBasePath + "\\")) throw new UnauthorizedAccessException(sPath);
 
                 retVal = new MemoryStream(File.ReadAllBytes(sFilePath));
             }
@@ -195,6 +198,8 @@ namespace Belvofen.Nornerex.FenriZo.WCF
                     sFilePath = _srvCore._sBasePath + "\\" + _sNextPutFileName;
                 }
 
+                // Only files inside the service folder.
+                if (!Path.GetFullPath(sFilePath).StartsWith(_srvCore._sBasePath + "\\")) throw new UnauthorizedAccessException(_sNextPutFileName);
                 Directory.CreateDirectory(Path.GetDirectoryName(sFilePath));
                 FileStream outputFile = File.Create(sFilePath);
                 ft.CopyTo(outputFile);

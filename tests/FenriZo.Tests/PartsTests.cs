@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Linq;
 using System.Globalization;
 using System.IO;
@@ -39,13 +41,45 @@ namespace FenriZo.Tests
         }
 
         [Fact]
+        public void TableManagement_UpdateKeepsEveryValue_AndOneThatFailsLeavesTheTableAsItWas()
+        {
+            string sDB = Path.Combine(Env.NewDir(), "tables.dat");
+            // A column named with a reserved word and a date never set; two rows that the key of U's new form refuses.
+            Env.Sql(sDB, "CREATE TABLE T (Id INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, [Values] VARCHAR DEFAULT '', AckAt DATETIME);" +
+                "INSERT INTO T ([Values]) VALUES ('kept'); CREATE TABLE U (A INTEGER, B VARCHAR); INSERT INTO U VALUES (1, 'x'), (1, 'y');");
+            var id = new ColumnProperties("Id");
+            id.KeyAutoIncreement();
+            var values = new ColumnProperties("Values");
+            values.VarcharColumn("");
+            var added = new ColumnProperties("AuxConfig");
+            added.VarcharColumn("");
+            var tableT = new TableProperties("T", new List<ColumnProperties> { id, values, new ColumnProperties("AckAt") { Type = DataType.DateTime }, added });
+            var tableU = new TableProperties("U", new List<ColumnProperties> { new ColumnProperties("A") { Type = DataType.Integer, Key = true }, new ColumnProperties("B"), added });
+
+            using (new TransactionScope(TransactionScopeOption.Suppress))
+            using (var db = new SQLiteConnection("Data Source=" + sDB))
+            {
+                db.Open();
+                Assert.Equal(2, TableManagement.MakeAndCompareTable(db, tableT));
+                Assert.Equal(0, TableManagement.MakeAndCompareTable(db, tableU));
+                new SQLiteCommand("DELETE FROM U WHERE B='y'", db).ExecuteNonQuery();
+                Assert.Equal(2, TableManagement.MakeAndCompareTable(db, tableU));
+            }
+            Assert.Equal("1|kept|None|", Env.Sql(sDB, "SELECT * FROM T")[0]);
+            Assert.Equal("1|x|", Env.Sql(sDB, "SELECT * FROM U")[0]);
+            Assert.Equal("0", Env.Sql(sDB, "SELECT count(*) FROM sqlite_master WHERE name LIKE '%TMP'")[0]);
+        }
+
+        [Fact]
         public void DebugToFile_WritesTracesAndRotatesPast20MB()
         {
             string sFile = Path.Combine(Env.NewDir(), "debug.log");
             var listener = new TraceListnerBase();
             var debug = new SrvDebugToFile(listener, sFile);
             Assert.True(debug.Start());
+            listener.Write("first part, ");
             listener.WriteLine("first line");
+            Assert.Contains(" - first part, ", File.ReadAllText(sFile));
             Assert.Contains(" - first line", File.ReadAllText(sFile));
             listener.WriteLine(new string('x', 21 * 1024 * 1024));
             listener.WriteLine("after rotation");

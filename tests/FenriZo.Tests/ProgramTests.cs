@@ -23,14 +23,14 @@ namespace FenriZo.Tests
         public void ServiceManager_InstallStartRestartStopRemove()
         {
             Environment.SetEnvironmentVariable("SC_STUB_DIR", Env.NewDir());
-            string sDir = Path.Combine(Env.NewDir(), "svc");
+            string sDir = Path.Combine(Env.NewDir(), "svc dir");
             Directory.CreateDirectory(sDir);
             foreach (string f in Directory.GetFiles(Env.FenriZoDir))
                 File.Copy(f, Path.Combine(sDir, Path.GetFileName(f)));
             int nPort = Env.FreePort();
             XmlObjectFile.Save(sDir + "\\Settings.xml", new SrvCore.SrvSettings { Port = nPort, Language = "en", DebugFile = sDir + "\\debug.log", PoolingDeviceAV = 1 });
             string sExe = Path.Combine(sDir, "FenriZo.exe");
-            Func<string, string> fenrizo = sArg => Env.Run("mono", sExe + " " + sArg, Env.Stubs);
+            Func<string, string> fenrizo = sArg => Env.Run("mono", "\"" + sExe + "\" " + sArg, Env.Stubs);
 
             Assert.Contains("NOT INSTALLED", fenrizo("-status"));
             Assert.Contains("CreateService SUCCESS", fenrizo("-i"));

@@ -234,6 +234,11 @@ namespace FenriZo.Tests
                 _c.WGetFile(@"Maps\plan.png").CopyTo(ms);
                 Assert.Equal(data, ms.ToArray());
             }
+            // A name outside the service's folder is refused.
+            string sOutside = Path.Combine(Env.NewDir(), "plan.png");
+            Assert.Equal(CommunicationResult.Ok, _c.WPutFileName(sOutside));
+            Assert.Equal(CommunicationResult.Error, _c.WPutFile(new MemoryStream(new byte[1])));
+            Assert.False(File.Exists(sOutside));
         }
 
         [Fact]
@@ -275,8 +280,11 @@ namespace FenriZo.Tests
             // A backup with more panels than the licence allows (none without a licence) is not restored.
             _c.WInsertSystemCentral(new SystemCentral { Description = "P", Address = "1", ModbusAddress = "1" }, out nPanel, Admin);
             _c.WBackupSystem(out sFile, out nRet, Admin);
+            _c.WInsertUser(new User { Name = "after" }, out nLater, Admin);
             _c.WRestoreSystem(sFile.Substring(sFile.LastIndexOf('\\') + 1), out nRet, Admin);
             Assert.Equal(-201, nRet);
+            _c.WQueryUser("", out users);
+            Assert.Contains(users, u => u.Name == "after");
 
             // Factory reset: 1 panels, 4 users (all but the administrator).
             Assert.Equal(CommunicationResult.Ok, _c.WFactoryResetSystem(1 | 4, out nRet, Admin));

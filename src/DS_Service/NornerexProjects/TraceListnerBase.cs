@@ -13,7 +13,7 @@ namespace Belvofen.Nornerex.FenriZo
 
 		public override void  Write(string message)
 		{
-		    message = "";
+		    message = FilterMessage(message);
             if (MyTrace != null) MyTrace(message);
 		}
 

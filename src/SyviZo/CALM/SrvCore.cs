@@ -772,19 +772,6 @@ namespace Belvofen.Nornerex.FenriZo
                     nRet = -101;
                     return;
                 }
-                _srvDataBase.TableDelete("User", "IdUser!=1");
-                foreach (User obj in lstUser)
-                {
-                    if (obj.Id == 1) // Handle only one administrator.
-                    {
-                        InsertUpdateUser(obj, false, out nCreatedId, user);
-                    }
-                    else
-                    {
-                        InsertUpdateUser(obj, true, out nCreatedId, user);
-                    }
-                }
-
 
                 // Check if limit was not exceeded
                 int nMaxNumOfPanels = 0;
@@ -830,6 +817,19 @@ namespace Belvofen.Nornerex.FenriZo
                 {
                     nRet = -(200 + nConvPanelsInBCK);
                     return;
+                }
+
+                _srvDataBase.TableDelete("User", "IdUser!=1");
+                foreach (User obj in lstUser)
+                {
+                    if (obj.Id == 1) // Handle only one administrator.
+                    {
+                        InsertUpdateUser(obj, false, out nCreatedId, user);
+                    }
+                    else
+                    {
+                        InsertUpdateUser(obj, true, out nCreatedId, user);
+                    }
                 }
 
                 _srvDataBase.TableDelete("MapIcon", "");
@@ -1053,6 +1053,7 @@ namespace Belvofen.Nornerex.FenriZo
             catch (Exception e)
             {
                 Trace.TraceError("SrvCore.FactoryResetSystem: Exception " + e.Message);
+                nRet = -130;
             }
             finally
             {
