@@ -297,14 +297,15 @@ namespace Belvofen
 		}
 
 		// Called on each receive time-out (every 'timeout' ms while idle), so a missing
-		// reply is reported between 1 and 2 time-outs after its request was sent
+		// reply is reported between 2 and 3 time-outs after its request was sent: after
+		// the waiting request has given up with its own time-out
 		private void CheckTimeOut()
 		{
 			ushort id;
 			byte unit, function;
 			lock (_lock)
 			{
-				if (!_bPending || (DateTime.UtcNow - _tSent).TotalMilliseconds < _nTimeOut) return;
+				if (!_bPending || (DateTime.UtcNow - _tSent).TotalMilliseconds < 2 * _nTimeOut) return;
 				_bPending = false;
 				id = _nPendingId;
 				unit = _nPendingUnit;
