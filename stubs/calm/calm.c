@@ -8,7 +8,7 @@
  * licence status is always 0 (NotLicensed).
  *
  * Build: gcc -shared -fPIC -O2 -o libcalm64.so stubs/calm/calm.c
- * Signatures follow src/CALM.cs (ANSI char*, Win32 BOOL = int).
+ * Signatures follow src/Belvofen/CALM.cs (ANSI char*, Win32 BOOL = int).
  */
 #define _DEFAULT_SOURCE /* gethostname under -std=c99 */
 #include <stdio.h>
