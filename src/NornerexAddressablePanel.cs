@@ -21,7 +21,7 @@ namespace Belvofen.Nornerex.FenriZo
         public NornerexAddressablePanel(long nId)
             : base(nId)
         {
-            _nPanelType = 0;
+            _nPanelType = (int)SystemCentralType.Addressable;
         }
 
         #region Inherited Members
@@ -37,7 +37,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            TraceMsg(0, "MODBUS[{1}] - Panel button action - {0}",
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{1}] - Panel button action - {0}",
                                  key.ToString(), TraceId());
 
 			short[] lValues = { Convert.ToInt16(key) };
@@ -81,7 +81,7 @@ namespace Belvofen.Nornerex.FenriZo
             // Priority area 'Activation of element' 
             ushort nRegister = (ushort)(0x3000 + (pData.Address - 1) + ((pData.Loop - 1) * 256));
 
-            TraceMsg(0, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", 
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", 
                                  pData.Loop, 
                                  nRegister, pData.Address, 
                                  bActivate ? "activated" : "deactivated",
@@ -115,7 +115,7 @@ namespace Belvofen.Nornerex.FenriZo
             // Priority area 'Start read of element'
             ushort nRegister = (ushort)(0x4000 + (pData.Address - 1) + ((pData.Loop - 1) * 256));
 
-            TraceMsg(0, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}",
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}",
                                  pData.Loop,
                                  nRegister, pData.Address,
                                  bEnable ? "enabled" : "disabled",
@@ -366,10 +366,10 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Modbus command to read multiple registers
-                TraceMsg(0, "MODBUS[{0}] - Reading panel status: 0x20 and 0x21.", TraceId());
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading panel status: 0x20 and 0x21.", TraceId());
                 if (!_modbus.SendFc3(_nModbusAddress, 0x20, 2, out lRetValues))
                 {
-                    TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                    TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                     return false;
                 }
             }
@@ -427,7 +427,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewPanelMuted != bOldPanelMuted)
             {
                 _bsPanelMuted.Status = bNewPanelMuted;
-                TraceMsg(0, "MODBUS[{0}] - Panel Mutued status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Mutued status changed to: {1}.",
                                    TraceId(), _bsPanelMuted.Status);
                 lPanelEvents.Add(PanelEvent.Muted);
                 bChangesInGeneralStatus = true;
@@ -436,7 +436,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewSoundersOn != bOldSoundersOn)
             {
                 _bsSoundersOn.Status = bNewSoundersOn;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders On status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders On status changed to: {1}.",
                                    TraceId(), _bsSoundersOn.Status);
                 if (bNewSoundersOn) lPanelEvents.Add(PanelEvent.SoundersOn);
                 else lPanelEvents.Add(PanelEvent.SoundersOff);
@@ -446,7 +446,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewSoundersMuted != bOldSoundersMuted)
             {
                 _bsSoundersMuted.Status = bNewSoundersMuted;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Muted status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Muted status changed to: {1}.",
                                    TraceId(), _bsSoundersMuted.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -454,7 +454,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewOutputDisabled != bOldOutputDisabled)
             {
                 _bsOutputDisabled.Status = bNewOutputDisabled;
-                TraceMsg(0, "MODBUS[{0}] - Panel Output Disabled status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Output Disabled status changed to: {1}.",
                                    TraceId(), _bsOutputDisabled.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -462,7 +462,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewSoundersDisabled != bOldSoundersDisabled)
             {
                 _bsSoundersDisabled.Status = bNewSoundersDisabled;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Disabled status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Disabled status changed to: {1}.",
                                    TraceId(), _bsSoundersDisabled.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -470,7 +470,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewSoundersDelayed != bOldSoundersDelayed)
             {
                 _bsSoundersDelayed.Status = bNewSoundersDelayed;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Delayed status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Delayed status changed to: {1}.",
                                    TraceId(), _bsSoundersDelayed.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -478,7 +478,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewGeneralFault != bOldGeneralFault)
             {
                 _bsGeneralFault.Status = bNewGeneralFault;
-                TraceMsg(0, "MODBUS[{0}] - Panel General Fault status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel General Fault status changed to: {1}.",
                                    TraceId(), _bsGeneralFault.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -486,7 +486,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewPowerSupplyFault != bOldPowerSupplyFault)
             {
                 _bsPowerSupplyFault.Status = bNewPowerSupplyFault;
-                TraceMsg(0, "MODBUS[{0}] - Panel Power Supply fault status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Power Supply fault status changed to: {1}.",
                                    TraceId(), _bsPowerSupplyFault.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -494,7 +494,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewPCBSoundersFault != bOldPCBSoundersFault)
             {
                 _bsPCBSoundersFault.Status = bNewPCBSoundersFault;
-                TraceMsg(0, "MODBUS[{0}] - PCB Sounders Fault status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - PCB Sounders Fault status changed to: {1}.",
                                    TraceId(), _bsPCBSoundersFault.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -502,7 +502,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewLoopsFault != bOldLoopsFault)
             {
                 _bsLoopsFault.Status = bNewLoopsFault;
-                TraceMsg(0, "MODBUS[{0}] - Loops Fault status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Loops Fault status changed to: {1}.",
                                    TraceId(), _bsLoopsFault.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -510,7 +510,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (bNewNetworkFault != bOldNetworkFault)
             {
                 _bsNetworkFault.Status = bNewNetworkFault;
-                TraceMsg(0, "MODBUS[{0}] - Network Fault status changed to: {1}.",
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Network Fault status changed to: {1}.",
                                    TraceId(), _bsNetworkFault.Status);
                 bChangesInGeneralStatus = true;
             }
@@ -560,19 +560,19 @@ namespace Belvofen.Nornerex.FenriZo
 
                 if ((bNewPowerSupplyFault != bOldPowerSupplyFault) && (bNewPCBSoundersFault != bOldPCBSoundersFault))
                 {
-                    TraceMsg(0, "MODBUS[{0}] - Reading panel power faults and PCB sounders faults: 0x25 -> 0x27.", TraceId());
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading panel power faults and PCB sounders faults: 0x25 -> 0x27.", TraceId());
                     nRegister = 0x25;
                     nRegLength = 0x03;
                 }
                 else if (bNewPowerSupplyFault != bOldPowerSupplyFault)
                 {
-                    TraceMsg(0, "MODBUS[{0}] - Reading panel power faults: 0x25.", TraceId());
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading panel power faults: 0x25.", TraceId());
                     nRegister = 0x25;
                     nRegLength = 0x01;
                 }
                 else if (bNewPCBSoundersFault != bOldPCBSoundersFault)
                 {
-                    TraceMsg(0, "MODBUS[{0}] - Reading panel PCB sounders faults: 0x26 -> 0x27.", TraceId());
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading panel PCB sounders faults: 0x26 -> 0x27.", TraceId());
                     nRegister = 0x26;
                     nRegLength = 0x02;
                 }
@@ -583,7 +583,7 @@ namespace Belvofen.Nornerex.FenriZo
                     // Modbus command to read multiple registers
                     if (!_modbus.SendFc3(_nModbusAddress, nRegister, nRegLength, out lRetValues))
                     {
-                        TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                        TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                         return false;
                     }
                 }
@@ -624,10 +624,10 @@ namespace Belvofen.Nornerex.FenriZo
                 lock (_modbus)
                 {
                     // Modbus command to read multiple registers
-                    TraceMsg(0, "MODBUS[{0}] - Reading loop faults: 0x50 -> 0x57", TraceId());
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading loop faults: 0x50 -> 0x57", TraceId());
                     if (!_modbus.SendFc3(_nModbusAddress, 0x50, 8, out lRetValues))
                     {
-                        TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                        TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                         return false;
                     }
                 }
@@ -651,10 +651,10 @@ namespace Belvofen.Nornerex.FenriZo
                 lock (_modbus)
                 {
                     // Modbus command to read multiple registers
-                    TraceMsg(0, "MODBUS[{0}] - Reading network faults: 0x81", TraceId());
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading network faults: 0x81", TraceId());
                     if (!_modbus.SendFc3(_nModbusAddress, 0x81, 1, out lRetValues))
                     {
-                        TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                        TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                         return false;
                     }
                 }
@@ -674,17 +674,17 @@ namespace Belvofen.Nornerex.FenriZo
         /// Pool element status
         /// </summary>
         /// <returns></returns>
-        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> _lElementChanged)
+        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> lElementChanged)
         {
             foreach (KeyValuePair<int, AddressRange> pLoop in _dicMaxAddressByLoop)
             {
-                ushort nA = (ushort)(((ushort)pLoop.Value.First) - 1);
-                ushort nRange = Math.Min((ushort)(pLoop.Value.Last - nA + 1), (ushort)120);
+                ushort nAddress = (ushort)(pLoop.Value.First - 1);
+                ushort nRange = Math.Min((ushort)(pLoop.Value.Last - nAddress + 1), (ushort)120);
 
                 while (nRange > 0)
                 {
-                    ushort nRegister = (ushort)(0x200 + nA + ((pLoop.Key - 1) * 256));
-                    TraceMsg(0, "MODBUS[{4}] - Reading status: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", pLoop.Key, nRegister, nA + 1, nRange, TraceId());
+                    ushort nRegister = (ushort)(0x200 + nAddress + ((pLoop.Key - 1) * 256));
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Reading status: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", pLoop.Key, nRegister, nAddress + 1, nRange, TraceId());
 
                     short[] lRetValues = null;
 
@@ -693,7 +693,7 @@ namespace Belvofen.Nornerex.FenriZo
                         // Modbus command to read multiple registers
                         if (!_modbus.SendFc3(_nModbusAddress, nRegister, nRange, out lRetValues))
                         {
-                            TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                            TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                             return false;
                         }
 
@@ -702,7 +702,7 @@ namespace Belvofen.Nornerex.FenriZo
                         for (int nI = 0; ((lRetValues != null) && (nI < lRetValues.Length)); nI++)
                         {
                             ElementData pData;
-                            if (_dicelDataByAddress.TryGetValue(pLoop.Key * 1000 + nA + nI + 1, out pData))
+                            if (_dicelDataByAddress.TryGetValue(pLoop.Key * 1000 + nAddress + nI + 1, out pData))
                             {
                                 bool bChanges = false;
                                 ElementMode nOldMode = pData.Mode;
@@ -731,7 +731,7 @@ namespace Belvofen.Nornerex.FenriZo
                                 if (bChanges || bJustConnected)
                                 {
                                     pData.LastChange = DateTime.Now;
-                                    _dicelDataByAddress[pLoop.Key * 1000 + nA + nI + 1] = pData;
+                                    _dicelDataByAddress[pLoop.Key * 1000 + nAddress + nI + 1] = pData;
                                     _dicelDataById[pData.Id] = pData;
 
                                     pElementChange.Element = pData;
@@ -765,26 +765,26 @@ namespace Belvofen.Nornerex.FenriZo
                                     }
                                     else
                                     {
-                                        TraceMsg(0, "MODBUS[{0}] - Device change ignored: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}",
+                                        TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device change ignored: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}",
                                                 TraceId(),
                                                 nRegister + nI,
-                                                nA + nI + 1,
+                                                nAddress + nI + 1,
                                                 pData.Fault, pData.Alarm, pData.TechnicalEvent, pData.Mode);
                                         continue;
                                     }
-                                    TraceMsg(0, "MODBUS[{0}] - Device changed: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}",
+                                    TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device changed: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}",
                                                         TraceId(),
                                                         nRegister + nI,
-                                                        nA + nI + 1,
+                                                        nAddress + nI + 1,
                                                         pData.Fault, pData.Alarm, pData.TechnicalEvent, pData.Mode);
-                                    _lElementChanged.Add(pElementChange);
+                                    lElementChanged.Add(pElementChange);
                                 }
                             }
                         }
                     }
 
-                    nA += nRange;
-                    nRange = Math.Min((ushort)(pLoop.Value.Last - nA + 1), (ushort)120);
+                    nAddress += nRange;
+                    nRange = Math.Min((ushort)(pLoop.Value.Last - nAddress + 1), (ushort)120);
                 }
             }
             return true;
@@ -798,13 +798,13 @@ namespace Belvofen.Nornerex.FenriZo
         {
             foreach (KeyValuePair<int, AddressRange> pLoop in _dicMaxAddressByLoop)
             {
-                ushort nA = (ushort)(((ushort)pLoop.Value.First) - 1);
-                ushort nRange = Math.Min((ushort)(pLoop.Value.Last - nA + 1), (ushort)120);
+                ushort nAddress = (ushort)(pLoop.Value.First - 1);
+                ushort nRange = Math.Min((ushort)(pLoop.Value.Last - nAddress + 1), (ushort)120);
 
                 while (nRange > 0)
                 {
-                    ushort nRegister = (ushort)(0x1000 + nA + ((pLoop.Key - 1) * 256));
-                    TraceMsg(0, "MODBUS[{4}] - Reading AV: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", pLoop.Key, nRegister, nA + 1, nRange, TraceId());
+                    ushort nRegister = (ushort)(0x1000 + nAddress + ((pLoop.Key - 1) * 256));
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Reading AV: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", pLoop.Key, nRegister, nAddress + 1, nRange, TraceId());
 
                     short[] lRetValues = null;
 
@@ -813,7 +813,7 @@ namespace Belvofen.Nornerex.FenriZo
                         // Modbus command to read multiple registers
                         if (!_modbus.SendFc3(_nModbusAddress, nRegister, nRange, out lRetValues))
                         {
-                            TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
+                            TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                             return false;
                         }
 
@@ -821,18 +821,18 @@ namespace Belvofen.Nornerex.FenriZo
                         for (int nI = 0; ((lRetValues != null) && (nI < lRetValues.Length)); nI++)
                         {
                             ElementData pData;
-                            if (_dicelDataByAddress.TryGetValue(pLoop.Key * 1000 + nA + nI + 1, out pData))
+                            if (_dicelDataByAddress.TryGetValue(pLoop.Key * 1000 + nAddress + nI + 1, out pData))
                             {
                                 // Update data
                                 pData.AV = (byte)(lRetValues[nI] & 0xff);
-                                _dicelDataByAddress[pLoop.Key * 1000 + nA + nI + 1] = pData;
+                                _dicelDataByAddress[pLoop.Key * 1000 + nAddress + nI + 1] = pData;
                                 _dicelDataById[pData.Id] = pData;
                             }
                         }
                     }
 
-                    nA += nRange;
-                    nRange = Math.Min((ushort)(pLoop.Value.Last - nA + 1), (ushort)120);
+                    nAddress += nRange;
+                    nRange = Math.Min((ushort)(pLoop.Value.Last - nAddress + 1), (ushort)120);
                 }
             }
             return true;

@@ -1,3 +1,5 @@
+using Belvofen.Nornerex.Diagnostic;
+
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +12,7 @@ namespace Belvofen.Nornerex.FenriZo
             : base(nId)
         {
             // Set Panel Tyoe to Conventional
-            _nPanelType = 1;
+            _nPanelType = (int)SystemCentralType.Conventional;
         }
 
         public override bool ButtonActionKey(NornerexPanel.PanelKey key)
@@ -18,7 +20,7 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            TraceMsg(0, "MODBUS[{1}] - Panel button action - {0}", key.ToString(), TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{1}] - Panel button action - {0}", key.ToString(), TraceId());
 
             short[] buffer = new short[1];
             buffer[0] = Convert.ToInt16(key);
@@ -64,7 +66,7 @@ namespace Belvofen.Nornerex.FenriZo
             // Calc Modbus address from element position
             ushort usAddress = Convert.ToUInt16(0x20 + (eData.Loop - 1) * 4 + (eData.Address - 1));
 
-            TraceMsg(0, "MODBUS[{0}] - Device Expansion {1}/{2} - {3}", TraceId(), eData.Loop, eData.Address, bActivate ? "activated" : "deactivated");
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device Expansion {1}/{2} - {3}", TraceId(), eData.Loop, eData.Address, bActivate ? "activated" : "deactivated");
 
             short[] buffer  = new short[1];
             buffer[0]       = Convert.ToInt16(bActivate);
@@ -100,7 +102,7 @@ namespace Belvofen.Nornerex.FenriZo
                 // Calc Modbus address from element position
                 usAddress = Convert.ToUInt16(0x10 + (eData.Address - 1));
 
-                TraceMsg(0, "MODBUS[{0}] - Device Zone {1} - {2}", TraceId(), eData.Address, bEnable ? "enabled" : "disabled");
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device Zone {1} - {2}", TraceId(), eData.Address, bEnable ? "enabled" : "disabled");
             }
             else
             {
@@ -112,7 +114,7 @@ namespace Belvofen.Nornerex.FenriZo
                 // Calc Modbus address from element position
                 usAddress = Convert.ToUInt16(0x20 + (eData.Loop - 1) * 4 + (eData.Address - 1));
 
-                TraceMsg(0, "MODBUS[{0}] - Device Expansion {1}/{2} - {3}", TraceId(), eData.Loop, eData.Address, bEnable ? "enabled" : "disabled");
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device Expansion {1}/{2} - {3}", TraceId(), eData.Loop, eData.Address, bEnable ? "enabled" : "disabled");
             }
 
             lock (_modbus)
@@ -162,9 +164,9 @@ namespace Belvofen.Nornerex.FenriZo
 
             bool bFirtTime                      = true;
             bool bJustConnected                 = false;
-            bool bCommStatus                    = true;
+            bool bReadOk                        = true;
             List<PanelEvent> lPanelEvents       = new List<PanelEvent>();
-            List<ElementChange> _lElementChanged = new List<ElementChange>();
+            List<ElementChange> lElementChanged = new List<ElementChange>();
 
             // Indicate that thread is running
             _bThreadRunning = true;
@@ -241,9 +243,9 @@ namespace Belvofen.Nornerex.FenriZo
                             dtPanelPooling = DateTime.Now;
 
                             lPanelEvents.Clear();
-                            bCommStatus = PoolPanelStats(_bCOSMO && bJustConnected,ref lPanelEvents);
+                            bReadOk = PoolPanelStats(_bCOSMO && bJustConnected,ref lPanelEvents);
 
-                            if (!bCommStatus)
+                            if (!bReadOk)
                             {
                                 if (!_modbus.Connected)
                                 {
@@ -273,11 +275,11 @@ namespace Belvofen.Nornerex.FenriZo
 
                             lock (_dicelDataById)
                             {
-                                _lElementChanged.Clear();
-                                bCommStatus = PoolElementStats(_bCOSMO && bJustConnected, ref _lElementChanged);
+                                lElementChanged.Clear();
+                                bReadOk = PoolElementStats(_bCOSMO && bJustConnected, ref lElementChanged);
                             }
 
-                            if (!bCommStatus)
+                            if (!bReadOk)
                             {
                                 if (!_modbus.Connected)
                                 {
@@ -289,10 +291,10 @@ namespace Belvofen.Nornerex.FenriZo
                             }
                             else
                             {
-                                if (_lElementChanged.Count > 0)
+                                if (lElementChanged.Count > 0)
                                 {
-                                    InvokeOnEventElementsChangedStatus(_nId, _lElementChanged);
-                                    _lElementChanged.Clear();
+                                    InvokeOnEventElementsChangedStatus(_nId, lElementChanged);
+                                    lElementChanged.Clear();
                                 }
                             }
                         }
@@ -316,10 +318,10 @@ namespace Belvofen.Nornerex.FenriZo
             lock (this._modbus)
             {
                 // Read panel status
-                TraceMsg(0, "MODBUS[{0}] - Reading panel status.",TraceId());
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Reading panel status.",TraceId());
                 if (!_modbus.SendFc3(_nModbusAddress, 6, 6, out buffer))
                 {
-                    TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
+                    TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
                     return false;
                 }
             }
@@ -327,45 +329,45 @@ namespace Belvofen.Nornerex.FenriZo
             if (buffer.Length < 6)
                 return true;
 
-            bool bBakPSF = this._bsPowerSupplyFault.Status;
-            bool bBakGF = this._bsGeneralFault.Status;
-            bool bBakSS = this._bsSoundersOn.Status;
-            bool bBakSM = this._bsSoundersMuted.Status;
-            bool bBakSD = this._bsSoundersDisabled.Status;
-            bool bBakSDL = this._bsSoundersDelayed.Status;
-            bool bBakPCBSF = this._bsPCBSoundersFault.Status;
+            bool bOldPowerSupplyFault = this._bsPowerSupplyFault.Status;
+            bool bOldGeneralFault = this._bsGeneralFault.Status;
+            bool bOldSoundersOn = this._bsSoundersOn.Status;
+            bool bOldSoundersMuted = this._bsSoundersMuted.Status;
+            bool bOldSoundersDisabled = this._bsSoundersDisabled.Status;
+            bool bOldSoundersDelayed = this._bsSoundersDelayed.Status;
+            bool bOldPCBSoundersFault = this._bsPCBSoundersFault.Status;
 
             /* Flags status on the panel */
             bool bPowerSupplyFault = buffer[0] > 0;
 
             /* Calculating new statues */
-            byte by1 = Convert.ToByte(buffer[4] >> 8);
-            byte by2 = Convert.ToByte(buffer[5] >> 8);
-            bool bSoundersMuted = by1 == 5 || by2 == 5;
-            bool bSoundersOn = by1 == 4 || by2 == 4;
-            bool bSoundersDelayed = by1 == 3 || by2 == 3;
-            bool bSoundersDisabled = by1 == 1 || by2 == 1;
-            byte b1 = Convert.ToByte(buffer[4] & 0xFF);
-            byte b2 = Convert.ToByte(buffer[5] & 0xFF);
-            bool bPCBSoundersFault = b1 == 2 || b1 == 0 || b2 == 0 || b2 == 2;
+            byte bySounderModeA = Convert.ToByte(buffer[4] >> 8);
+            byte bySounderModeB = Convert.ToByte(buffer[5] >> 8);
+            bool bSoundersMuted = bySounderModeA == 5 || bySounderModeB == 5;
+            bool bSoundersOn = bySounderModeA == 4 || bySounderModeB == 4;
+            bool bSoundersDelayed = bySounderModeA == 3 || bySounderModeB == 3;
+            bool bSoundersDisabled = bySounderModeA == 1 || bySounderModeB == 1;
+            byte byPCBFaultValueA = Convert.ToByte(buffer[4] & 0xFF);
+            byte byPCBFaultValueB = Convert.ToByte(buffer[5] & 0xFF);
+            bool bPCBSoundersFault = byPCBFaultValueA == 2 || byPCBFaultValueA == 0 || byPCBFaultValueB == 0 || byPCBFaultValueB == 2;
 
             /* Get element numbers */
-            int nZones = 0;
-            int nEx1 = 0;
-            int nEx2 = 0;
-            int nEx3 = 0;
-            int nEx4 = 0;
-            int nEx5 = 0;
-            GetPanelElementStatus(out nZones, out nEx1, out nEx2, out nEx3, out nEx4, out nEx5);
+            int nElements = 0;
+            int nInAlarm = 0;
+            int nInTechnicalEvent = 0;
+            int nInFault = 0;
+            int nDisabled = 0;
+            int nInTest = 0;
+            GetPanelElementStatus(out nElements, out nInAlarm, out nInTechnicalEvent, out nInFault, out nDisabled, out nInTest);
 
-            bool bGeneralFault = bPowerSupplyFault || bPCBSoundersFault || (nEx3 > 0);
+            bool bGeneralFault = bPowerSupplyFault || bPCBSoundersFault || (nInFault > 0);
 
             /* Look for events */
             bool bSomeThingChanged = false;
-            if (bSoundersOn != bBakSS)
+            if (bSoundersOn != bOldSoundersOn)
             {
                 this._bsSoundersOn.Status = bSoundersOn;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders On status changed to: {1}.", TraceId(), _bsSoundersOn.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders On status changed to: {1}.", TraceId(), _bsSoundersOn.Status);
 
                 if (bSoundersOn)
                     lPanelEvents.Add(PanelEvent.SoundersOn);
@@ -374,40 +376,40 @@ namespace Belvofen.Nornerex.FenriZo
 
                 bSomeThingChanged = true;
             }
-            if (bSoundersMuted != bBakSM)
+            if (bSoundersMuted != bOldSoundersMuted)
             {
                 this._bsSoundersMuted.Status = bSoundersMuted;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Muted status changed to: {1}.", TraceId(), _bsSoundersMuted.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Muted status changed to: {1}.", TraceId(), _bsSoundersMuted.Status);
                 bSomeThingChanged = true;
             }
-            if (bSoundersDisabled != bBakSD)
+            if (bSoundersDisabled != bOldSoundersDisabled)
             {
                 this._bsSoundersDisabled.Status = bSoundersDisabled;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Disabled status changed to: {1}.", TraceId(), _bsSoundersDisabled.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Disabled status changed to: {1}.", TraceId(), _bsSoundersDisabled.Status);
                 bSomeThingChanged = true;
             }
-            if (bSoundersDelayed != bBakSDL)
+            if (bSoundersDelayed != bOldSoundersDelayed)
             {
                 this._bsSoundersDelayed.Status = bSoundersDelayed;
-                TraceMsg(0, "MODBUS[{0}] - Panel Sounders Delayed status changed to: {1}.", TraceId(), _bsSoundersDelayed.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Sounders Delayed status changed to: {1}.", TraceId(), _bsSoundersDelayed.Status);
                 bSomeThingChanged = true;
             }
-            if (bGeneralFault != bBakGF)
+            if (bGeneralFault != bOldGeneralFault)
             {
                 this._bsGeneralFault.Status = bGeneralFault;
-                TraceMsg(0, "MODBUS[{0}] - Panel General Fault status changed to: {1}.", TraceId(), _bsGeneralFault.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel General Fault status changed to: {1}.", TraceId(), _bsGeneralFault.Status);
                 bSomeThingChanged = true;
             }
-            if (bPowerSupplyFault != bBakPSF)
+            if (bPowerSupplyFault != bOldPowerSupplyFault)
             {
                 this._bsPowerSupplyFault.Status = bPowerSupplyFault;
-                TraceMsg(0, "MODBUS[{0}] - Panel Power Supply fault status changed to: {1}.", TraceId(), _bsPowerSupplyFault.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Panel Power Supply fault status changed to: {1}.", TraceId(), _bsPowerSupplyFault.Status);
                 bSomeThingChanged = true;
             }
-            if (bPCBSoundersFault != bBakPCBSF)
+            if (bPCBSoundersFault != bOldPCBSoundersFault)
             {
                 this._bsPCBSoundersFault.Status = bPCBSoundersFault;
-                TraceMsg(0, "MODBUS[{0}] - PCB Sounders Fault status changed to: {1}.", TraceId(), _bsPCBSoundersFault.Status);
+                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - PCB Sounders Fault status changed to: {1}.", TraceId(), _bsPCBSoundersFault.Status);
                 bSomeThingChanged = true;
             }
 
@@ -438,24 +440,24 @@ namespace Belvofen.Nornerex.FenriZo
                     _byPowerFaultValue = byPSFaults;
 
                     // 2. General Faults on panel
-                    if (bGeneralFault != bBakGF && bGeneralFault)
+                    if (bGeneralFault != bOldGeneralFault && bGeneralFault)
                         lPanelEvents.Add(PanelEvent.GeneralFault);
 
                     // 3. Sounders faults
-                    if (b1 != _byPCBFaultValue[0])
+                    if (byPCBFaultValueA != _byPCBFaultValue[0])
                         lPanelEvents.Add(PanelEvent.PCBSoundersFault);
-                    else if (b2 != _byPCBFaultValue[1])
+                    else if (byPCBFaultValueB != _byPCBFaultValue[1])
                         lPanelEvents.Add(PanelEvent.PCBSoundersFault);
 
-                    _byPCBFaultValue[0] = b1;
-                    _byPCBFaultValue[1] = b2;
+                    _byPCBFaultValue[0] = byPCBFaultValueA;
+                    _byPCBFaultValue[1] = byPCBFaultValueB;
                 }
             }
 
             return true;
         }
 
-        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> _lElementChanged)
+        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> lElementChanged)
         {
             lock (_modbus)
             {
@@ -464,7 +466,7 @@ namespace Belvofen.Nornerex.FenriZo
                 // Read zones status
                 if (!_modbus.SendFc3(_nModbusAddress, 0x10, 12, out buffer))
                 {
-                    TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
+                    TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
                     return false;
                 }
 
@@ -480,30 +482,30 @@ namespace Belvofen.Nornerex.FenriZo
 
                     bool bSomeThingChanged          = false;
 
-                    NornerexPanel.ElementMode nodeMode    = (NornerexPanel.ElementMode)(buffer[i] >> 8);
+                    NornerexPanel.ElementMode nMode     = (NornerexPanel.ElementMode)(buffer[i] >> 8);
                     bool bFault                         = ((buffer[i] == 0x04) || (buffer[i] == 0x00));
-                    bool convDetectorAlarm              = buffer[i] == 0x02;
-                    bool convCallPointAlarm             = buffer[i] == 0x01;
+                    bool bConvDetectorAlarm             = buffer[i] == 0x02;
+                    bool bConvCallPointAlarm            = buffer[i] == 0x01;
 
-                    NornerexPanel.ElementMode nodeBakMode     = eData.Mode;
+                    NornerexPanel.ElementMode nModeBak      = eData.Mode;
                     bool bFaultBak                          = eData.Fault;
-                    bool bConvDetectorAlarm                 = eData.ConvDetectorAlarm;
-                    bool bConvCallPointAlarm                = eData.ConvCallPointAlarm;
+                    bool bConvDetectorAlarmBak              = eData.ConvDetectorAlarm;
+                    bool bConvCallPointAlarmBak             = eData.ConvCallPointAlarm;
 
                     // Check if something has changed
-                    if ((nodeMode != eData.Mode && eData.Mode != NornerexPanel.ElementMode.Unknown) ||
+                    if ((nMode != eData.Mode && eData.Mode != NornerexPanel.ElementMode.Unknown) ||
                         (eData.Fault != bFault) ||
-                        (eData.ConvDetectorAlarm != convDetectorAlarm) ||
-                        (eData.ConvCallPointAlarm != convCallPointAlarm))
+                        (eData.ConvDetectorAlarm != bConvDetectorAlarm) ||
+                        (eData.ConvCallPointAlarm != bConvCallPointAlarm))
                     {
                         bSomeThingChanged = true;
                     }
 
                     // Set new values
-                    eData.Mode = nodeMode;
+                    eData.Mode = nMode;
                     eData.Fault = bFault;
-                    eData.ConvDetectorAlarm = convDetectorAlarm;
-                    eData.ConvCallPointAlarm = convCallPointAlarm;
+                    eData.ConvDetectorAlarm = bConvDetectorAlarm;
+                    eData.ConvCallPointAlarm = bConvCallPointAlarm;
 
                     if ((bSomeThingChanged || bJustConnected))
                     {
@@ -514,29 +516,29 @@ namespace Belvofen.Nornerex.FenriZo
 
                         eCh.Element = eData;
 
-                        if (nodeMode == NornerexPanel.ElementMode.Disabled && nodeBakMode != NornerexPanel.ElementMode.Disabled)
+                        if (nMode == NornerexPanel.ElementMode.Disabled && nModeBak != NornerexPanel.ElementMode.Disabled)
                             eCh.Event = NornerexPanel.ElementEvent.Disabled;
-                        else if (convDetectorAlarm && !bConvDetectorAlarm)
+                        else if (bConvDetectorAlarm && !bConvDetectorAlarmBak)
                             eCh.Event = NornerexPanel.ElementEvent.AlarmDetetor;
-                        else if (convCallPointAlarm && !bConvCallPointAlarm)
+                        else if (bConvCallPointAlarm && !bConvCallPointAlarmBak)
                             eCh.Event = NornerexPanel.ElementEvent.AlarmMCP;
                         else if (bFault && !bFaultBak)
                             eCh.Event = NornerexPanel.ElementEvent.Fault;
-                        else if (nodeMode == NornerexPanel.ElementMode.Test && nodeBakMode != NornerexPanel.ElementMode.Test)
+                        else if (nMode == NornerexPanel.ElementMode.Test && nModeBak != NornerexPanel.ElementMode.Test)
                             eCh.Event = NornerexPanel.ElementEvent.Test;
-                        else if (nodeMode == NornerexPanel.ElementMode.Enabled && nodeBakMode != NornerexPanel.ElementMode.Enabled)
+                        else if (nMode == NornerexPanel.ElementMode.Enabled && nModeBak != NornerexPanel.ElementMode.Enabled)
                             eCh.Event = NornerexPanel.ElementEvent.Enabled;
-                        else if (!bFault && !convDetectorAlarm && !convCallPointAlarm && nodeMode == NornerexPanel.ElementMode.Enabled)
+                        else if (!bFault && !bConvDetectorAlarm && !bConvCallPointAlarm && nMode == NornerexPanel.ElementMode.Enabled)
                             eCh.Event = NornerexPanel.ElementEvent.Ok;
                         else
                         {
-                            TraceMsg(0, "MODBUS[{0}] - Device change ignored: Zone {1} - Fault: {2} - MCP Alarm: {3} - Detetor Alarm: {4} - Mode: {5}", TraceId(), i + 1, eData.Fault, eData.ConvCallPointAlarm, eData.ConvDetectorAlarm, eData.Mode);
+                            TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device change ignored: Zone {1} - Fault: {2} - MCP Alarm: {3} - Detetor Alarm: {4} - Mode: {5}", TraceId(), i + 1, eData.Fault, eData.ConvCallPointAlarm, eData.ConvDetectorAlarm, eData.Mode);
                             continue;
                         }
 
-                        TraceMsg(0, "MODBUS[{0}] - Device changed: Zone {1} - Fault: {2} - MCP Alarm: {3} - Detetor Alarm: {4} - Mode: {5}", TraceId(), i + 1, eData.Fault, eData.ConvCallPointAlarm, eData.ConvDetectorAlarm, eData.Mode);
+                        TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device changed: Zone {1} - Fault: {2} - MCP Alarm: {3} - Detetor Alarm: {4} - Mode: {5}", TraceId(), i + 1, eData.Fault, eData.ConvCallPointAlarm, eData.ConvDetectorAlarm, eData.Mode);
 
-                        _lElementChanged.Add(eCh);
+                        lElementChanged.Add(eCh);
                     }
                 }
             }
@@ -556,7 +558,7 @@ namespace Belvofen.Nornerex.FenriZo
                 // Read expansions status
                 if (!_modbus.SendFc3(_nModbusAddress, 0x20, 12, out buffer))
                 {
-                    TraceMsg(2, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
+                    TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(),_modbus.LastError);
                     return false;
                 }
 
@@ -575,16 +577,16 @@ namespace Belvofen.Nornerex.FenriZo
 
                     bool bSomeThingChanged = false;
 
-                    NornerexPanel.ElementMode nodeMode = (NornerexPanel.ElementMode)(buffer[i] >> 8);
+                    NornerexPanel.ElementMode nMode = (NornerexPanel.ElementMode)(buffer[i] >> 8);
                     bool bFault = (buffer[i] & 0x01) > 0;
                     bool bAlarm =  (buffer[i] & 0x02) > 0;
 
-                    NornerexPanel.ElementMode nodeBakMode = eData.Mode;
+                    NornerexPanel.ElementMode nModeBak = eData.Mode;
                     bool bFaultBak = eData.Fault;
                     bool bAlarmBak = eData.Alarm;
 
                     // Check if something has changed
-                    if ((nodeMode != eData.Mode && eData.Mode != NornerexPanel.ElementMode.Unknown) ||
+                    if ((nMode != eData.Mode && eData.Mode != NornerexPanel.ElementMode.Unknown) ||
                         (eData.Fault != bFault) ||
                         (eData.Alarm != bAlarm))
                     {
@@ -592,7 +594,7 @@ namespace Belvofen.Nornerex.FenriZo
                     }
 
                     // Set new values
-                    eData.Mode = nodeMode;
+                    eData.Mode = nMode;
                     eData.Fault = bFault;
                     eData.Alarm = bAlarm;
 
@@ -605,27 +607,27 @@ namespace Belvofen.Nornerex.FenriZo
 
                         eCh.Element = eData;
 
-                        if (nodeMode == NornerexPanel.ElementMode.Disabled && nodeBakMode != NornerexPanel.ElementMode.Disabled)
+                        if (nMode == NornerexPanel.ElementMode.Disabled && nModeBak != NornerexPanel.ElementMode.Disabled)
                             eCh.Event = NornerexPanel.ElementEvent.Disabled;
                         else if (bAlarm && !bAlarmBak)
                             eCh.Event = NornerexPanel.ElementEvent.Alarm;
                         else if (bFault && !bFaultBak)
                             eCh.Event = NornerexPanel.ElementEvent.Fault;
-                        else if (nodeMode == NornerexPanel.ElementMode.Test && nodeBakMode != NornerexPanel.ElementMode.Test)
+                        else if (nMode == NornerexPanel.ElementMode.Test && nModeBak != NornerexPanel.ElementMode.Test)
                             eCh.Event = NornerexPanel.ElementEvent.Test;
-                        else if (nodeMode == NornerexPanel.ElementMode.Enabled && nodeBakMode != NornerexPanel.ElementMode.Enabled)
+                        else if (nMode == NornerexPanel.ElementMode.Enabled && nModeBak != NornerexPanel.ElementMode.Enabled)
                             eCh.Event = NornerexPanel.ElementEvent.Enabled;
-                        else if (!bFault && !bAlarm && nodeMode == NornerexPanel.ElementMode.Enabled)
+                        else if (!bFault && !bAlarm && nMode == NornerexPanel.ElementMode.Enabled)
                             eCh.Event = NornerexPanel.ElementEvent.Ok;
                         else
                         {
-                            TraceMsg(0, "MODBUS[{0}] - Device change ignored: Expansion {1}/{2} - Fault: {3} - Alarm: {4} - Mode: {5}", TraceId(), loop, address, eData.Fault, eData.Alarm, eData.Mode);
+                            TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device change ignored: Expansion {1}/{2} - Fault: {3} - Alarm: {4} - Mode: {5}", TraceId(), loop, address, eData.Fault, eData.Alarm, eData.Mode);
                             continue;
                         }
 
-                        TraceMsg(0, "MODBUS[{0}] - Device changed: Expansion {1}/{2} - Fault: {3} - Alarm: {4} - Mode: {5}", TraceId(), loop, address, eData.Fault, eData.Alarm, eData.Mode);
+                        TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device changed: Expansion {1}/{2} - Fault: {3} - Alarm: {4} - Mode: {5}", TraceId(), loop, address, eData.Fault, eData.Alarm, eData.Mode);
 
-                        _lElementChanged.Add(eCh);
+                        lElementChanged.Add(eCh);
                     }
                 }
             }

@@ -721,7 +721,7 @@ namespace Belvofen.Nornerex.FenriZo
       baFaults = new bool[2];
       if (_bsPCBSoundersFault.Status == false)
         return;
-      if(_nPanelType == 2)
+      if(_nPanelType == (int)SystemCentralType.Vesta)
       {
         baFaults[0] = _byPCBFaultValue[0] > 0;
         baFaults[1] = _byPCBFaultValue[1] > 0;

@@ -17,7 +17,7 @@ namespace Belvofen.Nornerex.FenriZo
     {
         public NornerexVestaPanel(long nId) : base(nId)
         {
-            _nPanelType = 2;
+            _nPanelType = (int)SystemCentralType.Vesta;
         }
 
         public override bool ButtonActionKey(PanelKey key)
@@ -68,9 +68,9 @@ namespace Belvofen.Nornerex.FenriZo
                 return false;
 
             // Calculate address
-            UInt16 nAper = (UInt16)(0x2000 + (ed.Address - 1) + ((int)ed.Loop - 1) * 250);
+            UInt16 nRegister = (UInt16)(0x2000 + (ed.Address - 1) + (ed.Loop - 1) * 250);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", ed.Loop, nAper, ed.Address, bActivate ? "activated" : "deactivated", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", ed.Loop, nRegister, ed.Address, bActivate ? "activated" : "deactivated", TraceId());
 
             Int16[] nValues = new Int16[1];
             nValues[0] = Convert.ToInt16(bActivate ? 0x2 : 0x1);
@@ -78,7 +78,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send activation/deavtivation message
-                return (_modbus.SendFc16(_nModbusAddress, nAper, nValues));
+                return (_modbus.SendFc16(_nModbusAddress, nRegister, nValues));
             }
         }
 
@@ -94,9 +94,9 @@ namespace Belvofen.Nornerex.FenriZo
                 return false;
 
             // Calculate address
-            UInt16 nAper = (UInt16)(0x2000 + (ed.Address - 1) + ((int)ed.Loop - 1) * 250);
+            UInt16 nRegister = (UInt16)(0x2000 + (ed.Address - 1) + (ed.Loop - 1) * 250);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", ed.Loop, nAper, ed.Address, bEnable ? "enabled" : "disabled", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Element at Loop[{0}] - Address = 0x{1:X}/{2} - {3}", ed.Loop, nRegister, ed.Address, bEnable ? "enabled" : "disabled", TraceId());
 
             bool bRet = true;
 
@@ -106,7 +106,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send enable/disable message
-                bRet = _modbus.SendFc16(_nModbusAddress, nAper, nValues);
+                bRet = _modbus.SendFc16(_nModbusAddress, nRegister, nValues);
 
                 // Don't have notifications about enable/disable, therfore have to force local mode change...
                 if (!_bCOSMO && bRet)
@@ -132,9 +132,9 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            UInt16 nAper = (UInt16)(0x100 + nAreaNumber - 1);
+            UInt16 nRegister = (UInt16)(0x100 + nAreaNumber - 1);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Area {0}, Address=0x{1:X} - {2}", nAreaNumber, nAper, bEnable ? "enable" : "disable", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Area {0}, Address=0x{1:X} - {2}", nAreaNumber, nRegister, bEnable ? "enable" : "disable", TraceId());
 
             Int16[] nValues = new Int16[1];
             nValues[0] = Convert.ToInt16(bEnable ? 0x3 : 0x4);
@@ -142,7 +142,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send enable/disable message
-                return _modbus.SendFc16(_nModbusAddress, nAper, nValues);
+                return _modbus.SendFc16(_nModbusAddress, nRegister, nValues);
             }
         }
 
@@ -154,9 +154,9 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            UInt16 nAper = (UInt16)(0x100 + nAreaNumber - 1);
+            UInt16 nRegister = (UInt16)(0x100 + nAreaNumber - 1);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Area {0}, Address=0x{1:X} - {2}", nAreaNumber, nAper, "test", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Area {0}, Address=0x{1:X} - {2}", nAreaNumber, nRegister, "test", TraceId());
 
             Int16[] nValues = new Int16[1];
             nValues[0] = Convert.ToInt16(0x5);
@@ -164,7 +164,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send test message
-                return _modbus.SendFc16(_nModbusAddress, nAper, nValues);
+                return _modbus.SendFc16(_nModbusAddress, nRegister, nValues);
             }
         }
 
@@ -176,9 +176,9 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            UInt16 nAper = (UInt16)(0x200 + nZoneNumber - 1);
+            UInt16 nRegister = (UInt16)(0x200 + nZoneNumber - 1);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zone {0}, Address=0x{1:X} - {2}", nZoneNumber, nAper, bEnable ? "enable" : "disable", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zone {0}, Address=0x{1:X} - {2}", nZoneNumber, nRegister, bEnable ? "enable" : "disable", TraceId());
 
             Int16[] nValues = new Int16[1];
             nValues[0] = Convert.ToInt16(bEnable ? 0x3 : 0x4);
@@ -186,7 +186,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send enable/disable message
-                return _modbus.SendFc16(_nModbusAddress, nAper, nValues);
+                return _modbus.SendFc16(_nModbusAddress, nRegister, nValues);
             }
         }
 
@@ -198,9 +198,9 @@ namespace Belvofen.Nornerex.FenriZo
             if (!_modbus.Connected)
                 return false;
 
-            UInt16 nAper = (UInt16)(0x200 + nZoneNumber - 1);
+            UInt16 nRegister = (UInt16)(0x200 + nZoneNumber - 1);
 
-            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zone {0}, Address=0x{1:X} - {2}", nZoneNumber, nAper, "test", TraceId());
+            TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zone {0}, Address=0x{1:X} - {2}", nZoneNumber, nRegister, "test", TraceId());
 
             Int16[] nValues = new Int16[1];
             nValues[0] = Convert.ToInt16(0x5);
@@ -208,7 +208,7 @@ namespace Belvofen.Nornerex.FenriZo
             lock (_modbus)
             {
                 // Send test message
-                return _modbus.SendFc16(_nModbusAddress, nAper, nValues);
+                return _modbus.SendFc16(_nModbusAddress, nRegister, nValues);
             }
         }
 
@@ -237,12 +237,12 @@ namespace Belvofen.Nornerex.FenriZo
             DateTime lastDeviceStat = DateTime.MinValue;
             bool bNoConnErrorSend = true;
             bool bNoConnRestore = true;
-            bool bReset = false;
+            bool bJustConnected = false;
 
             bool bPanelStatOk = true;
 
             List<PanelEvent> lPanelEvents = new List<PanelEvent>();
-            List<ElementChange> _lElementChanged = new List<ElementChange>();
+            List<ElementChange> lElementChanged = new List<ElementChange>();
 
             while (_bThreadRun)
             {
@@ -260,7 +260,7 @@ namespace Belvofen.Nornerex.FenriZo
                                 if (_modbus.Open(_sTcpIpAddress, _nTcpIpPort))
                                 {
                                     _bsCommStatus.Status = true;
-                                    bReset = true;
+                                    bJustConnected = true;
                                     InvokeOnEventConnection(_nId, bNoConnRestore ? EventConnection.Connected : EventConnection.ConnectionResumed);
                                     bNoConnRestore = false;
                                     ResetInternalStatus(true, false);
@@ -281,7 +281,7 @@ namespace Belvofen.Nornerex.FenriZo
                                 if (_modbus.Open(_sSerialPort, _nBaudRate, _nDataBits, _parity, _stopBits))
                                 {
                                     _bsCommStatus.Status = true;
-                                    bReset = true;
+                                    bJustConnected = true;
                                     InvokeOnEventConnection(_nId, bNoConnRestore ? EventConnection.Connected : EventConnection.ConnectionResumed);
                                     bNoConnRestore = false;
                                     ResetInternalStatus(true, false);
@@ -301,14 +301,14 @@ namespace Belvofen.Nornerex.FenriZo
                 {
                     if (_nPoolingPanelStatus > 0)
                     {
-                        if ((DateTime.Now - lastPanelStat).TotalMilliseconds >= (double)_nPoolingPanelStatus)
+                        if ((DateTime.Now - lastPanelStat).TotalMilliseconds >= _nPoolingPanelStatus)
                         {
                             lastPanelStat = DateTime.Now;
 
                             // Clear panel events list
                             lPanelEvents.Clear();
 
-                            bPanelStatOk = PoolPanelStats(_bCOSMO && bReset, ref lPanelEvents);
+                            bPanelStatOk = PoolPanelStats(_bCOSMO && bJustConnected, ref lPanelEvents);
 
                             if (!bPanelStatOk && !_modbus.Connected)
                             {
@@ -328,7 +328,7 @@ namespace Belvofen.Nornerex.FenriZo
 
                     if (_nPoolingDeviceStatus > 0)
                     {
-                        if ((DateTime.Now - lastDeviceStat).TotalMilliseconds >= (double)_nPoolingDeviceStatus)
+                        if ((DateTime.Now - lastDeviceStat).TotalMilliseconds >= _nPoolingDeviceStatus)
                         {
                             lastDeviceStat = DateTime.Now;
 
@@ -336,9 +336,9 @@ namespace Belvofen.Nornerex.FenriZo
                             lock (_dicelDataById)
                             {
                                 // Clear Device state change list
-                                _lElementChanged.Clear();
+                                lElementChanged.Clear();
 
-                                bPanelStatOk = PoolElementStats(_bCOSMO && bReset, ref _lElementChanged);
+                                bPanelStatOk = PoolElementStats(_bCOSMO && bJustConnected, ref lElementChanged);
                             }
                             if (!bPanelStatOk && !_modbus.Connected)
                             {
@@ -348,19 +348,19 @@ namespace Belvofen.Nornerex.FenriZo
                                 continue;
                             }
                             // Send Device status change events
-                            else if (bPanelStatOk && _lElementChanged.Count > 0)
+                            else if (bPanelStatOk && lElementChanged.Count > 0)
                             {
-                                InvokeOnEventElementsChangedStatus(_nId, _lElementChanged);
-                                _lElementChanged.Clear();
+                                InvokeOnEventElementsChangedStatus(_nId, lElementChanged);
+                                lElementChanged.Clear();
                             }
 
                             // Areas read
                             lock (_dicAreaData)
                             {
                                 // Clear Device state change list
-                                _lElementChanged.Clear();
+                                lElementChanged.Clear();
 
-                                bPanelStatOk = PoolAreasStats(ref _lElementChanged);
+                                bPanelStatOk = PoolAreasStats(ref lElementChanged);
                             }
 
                             if (!bPanelStatOk && !_modbus.Connected)
@@ -371,19 +371,19 @@ namespace Belvofen.Nornerex.FenriZo
                                 continue;
                             }
                             // Send Device status change events
-                            else if (bPanelStatOk && _lElementChanged.Count > 0)
+                            else if (bPanelStatOk && lElementChanged.Count > 0)
                             {
-                                InvokeOnEventElementsChangedStatus(_nId, _lElementChanged);
-                                _lElementChanged.Clear();
+                                InvokeOnEventElementsChangedStatus(_nId, lElementChanged);
+                                lElementChanged.Clear();
                             }
 
                             // Zones read
                             lock (_dicZoneData)
                             {
                                 // Clear Device state change list
-                                _lElementChanged.Clear();
+                                lElementChanged.Clear();
 
-                                bPanelStatOk = PoolZonesStats(ref _lElementChanged);
+                                bPanelStatOk = PoolZonesStats(ref lElementChanged);
                             }
                             if (!bPanelStatOk && !_modbus.Connected)
                             {
@@ -393,14 +393,14 @@ namespace Belvofen.Nornerex.FenriZo
                                 continue;
                             }
                             // Send Device status change events
-                            else if (bPanelStatOk && _lElementChanged.Count > 0)
+                            else if (bPanelStatOk && lElementChanged.Count > 0)
                             {
-                                InvokeOnEventElementsChangedStatus(_nId, _lElementChanged);
-                                _lElementChanged.Clear();
+                                InvokeOnEventElementsChangedStatus(_nId, lElementChanged);
+                                lElementChanged.Clear();
                             }
 
-                            if (bReset)
-                                bReset = false;
+                            if (bJustConnected)
+                                bJustConnected = false;
                         }
                     }
                 }
@@ -664,26 +664,26 @@ namespace Belvofen.Nornerex.FenriZo
 
         // Pool element statuses
         //
-        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> _lElementChanged)
+        private bool PoolElementStats(bool bJustConnected, ref List<ElementChange> lElementChanged)
         {
             // Poll for each Loop (we discover that we have to read a max of 125)
             foreach (KeyValuePair<int, AddressRange> ar in _dicMaxAddressByLoop)
             {
                 // Calculate address
                 UInt16 nAddress = (UInt16)(ar.Value.First - 1);
-                UInt16 nRange = (UInt16)Math.Min((UInt16)(ar.Value.Last - nAddress), (UInt16)125);
+                UInt16 nRange = Math.Min((UInt16)(ar.Value.Last - nAddress), (UInt16)125);
                 while (nRange > 0)
                 {
-                    UInt16 nAper = (UInt16)(0x2000 + nAddress + (ar.Key - 1) * 250);
-                    Console.WriteLine("Reading status: Loop[{0}] - Address = {1}/{2} - Range = {3}", ar.Key, nAper, nAddress + 1, nRange);
-                    TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Reading status: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", ar.Key, nAper, nAddress + 1, nRange, TraceId());
+                    UInt16 nRegister = (UInt16)(0x2000 + nAddress + (ar.Key - 1) * 250);
+                    Console.WriteLine("Reading status: Loop[{0}] - Address = {1}/{2} - Range = {3}", ar.Key, nRegister, nAddress + 1, nRange);
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{4}] - Reading status: Loop[{0}] - Address = 0x{1:X}/{2} - Range = {3}", ar.Key, nRegister, nAddress + 1, nRange, TraceId());
 
                     Int16[] RegValues = null;
                     // Read status registers: Start => End
                     lock (_modbus)
                     {
                         // Send Request
-                        if (!_modbus.SendFc4(_nModbusAddress, nAper, nRange, out RegValues))
+                        if (!_modbus.SendFc4(_nModbusAddress, nRegister, nRange, out RegValues))
                         {
                             TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                             return false;
@@ -762,7 +762,7 @@ namespace Belvofen.Nornerex.FenriZo
                                     else
                                     {
                                         TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device change ignored: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}", 
-                                            TraceId(), (nAper + n), (nAddress + n + 1), 
+                                            TraceId(), (nRegister + n), (nAddress + n + 1), 
                                             ElementFound.Fault, 
                                             ElementFound.Alarm, 
                                             ElementFound.TechnicalEvent,
@@ -770,20 +770,20 @@ namespace Belvofen.Nornerex.FenriZo
                                         continue;
                                     }
                                     TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Device changed: 0x{1:X}/{2} - Fault: {3} - Alarm: {4} - Technical: {5}  Mode: {6}", 
-                                        TraceId(), (nAper + n), 
+                                        TraceId(), (nRegister + n), 
                                         (nAddress + n + 1), 
                                         ElementFound.Fault, 
                                         ElementFound.Alarm, 
                                         ElementFound.TechnicalEvent,
                                         ElementFound.Mode);
-                                    _lElementChanged.Add(eEv);
+                                    lElementChanged.Add(eEv);
                                 }
                             }
                         }
                     }
 
                     nAddress += nRange;
-                    nRange = (UInt16)Math.Min((UInt16)(ar.Value.Last - nAddress), (UInt16)125);
+                    nRange = Math.Min((UInt16)(ar.Value.Last - nAddress), (UInt16)125);
                 }
             }
             return true;
@@ -826,7 +826,7 @@ namespace Belvofen.Nornerex.FenriZo
 
         // Pool area statuses
         //
-        private bool PoolAreasStats(ref List<ElementChange> _lElementChanged)
+        private bool PoolAreasStats(ref List<ElementChange> lElementChanged)
         {
             // Something to read...
             if (_dicAreaData.Count == 0)
@@ -843,20 +843,20 @@ namespace Belvofen.Nornerex.FenriZo
                 // Calculate address
                 UInt16 nAddress = (UInt16)(ar.First - 1);
                 UInt16 nRange = (UInt16)(ar.Last - nAddress);
-                UInt16 nAper = (UInt16)(0x100 + nAddress);
-                Console.WriteLine("Reading status: Areas - Address = {0}/{1} - Range = {2}", nAper, nAddress + 1, nRange);
+                UInt16 nRegister = (UInt16)(0x100 + nAddress);
+                Console.WriteLine("Reading status: Areas - Address = {0}/{1} - Range = {2}", nRegister, nAddress + 1, nRange);
 
                 Int16[] RegValues = null;
                 // Read status registers: Start => End
                 lock (_modbus)
                 {
                     // Send Request
-                    if (!_modbus.SendFc4(_nModbusAddress, nAper, nRange, out RegValues))
+                    if (!_modbus.SendFc4(_nModbusAddress, nRegister, nRange, out RegValues))
                     {
                         TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                         return false;
                     }
-                    TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Areas - Address = 0x{0:X}/{1} - Range = {2} ->  RX: {4}", nAper, nAddress + 1, nRange, TraceId(), RegValues != null ? BitConverter.ToString(RegValues.SelectMany(x => BitConverter.GetBytes(x)).ToArray()) : "<null>");
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Areas - Address = 0x{0:X}/{1} - Range = {2} ->  RX: {4}", nRegister, nAddress + 1, nRange, TraceId(), RegValues != null ? BitConverter.ToString(RegValues.SelectMany(x => BitConverter.GetBytes(x)).ToArray()) : "<null>");
 
                     ElementChange eEv = new ElementChange();
                     for (int n = 0; RegValues != null && n < RegValues.Length; n++)
@@ -887,7 +887,7 @@ namespace Belvofen.Nornerex.FenriZo
                             {
                                 ElementFound.LastChange = DateTime.Now;
                                 _dicAreaData[nAddress + n + 1] = ElementFound;
-                                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Area changed: 0x{1:X}/{2} - Mode: {3}", TraceId(), (nAper + n), (nAddress + n + 1), new_mode);
+                                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Area changed: 0x{1:X}/{2} - Mode: {3}", TraceId(), (nRegister + n), (nAddress + n + 1), new_mode);
                                 eEv.Element = ElementFound;
                                 if (new_mode == ElementMode.Disabled && old_mode != ElementMode.Disabled)
                                     eEv.Event = ElementEvent.Disabled;
@@ -895,7 +895,7 @@ namespace Belvofen.Nornerex.FenriZo
                                     eEv.Event = ElementEvent.Test;
                                 else if (new_mode == ElementMode.Normal && old_mode != ElementMode.Normal)
                                     eEv.Event = ElementEvent.Ok;
-                                _lElementChanged.Add(eEv);
+                                lElementChanged.Add(eEv);
                             }
                         }
                     }
@@ -906,7 +906,7 @@ namespace Belvofen.Nornerex.FenriZo
 
         // Pool zone statuses
         //
-        private bool PoolZonesStats(ref List<ElementChange> _lElementChanged)
+        private bool PoolZonesStats(ref List<ElementChange> lElementChanged)
         {
             // Something to read...
             if (_dicZoneData.Count == 0)
@@ -923,20 +923,20 @@ namespace Belvofen.Nornerex.FenriZo
                 // Calculate address
                 UInt16 nAddress = (UInt16)(ar.First - 1);
                 UInt16 nRange = (UInt16)(ar.Last - nAddress);
-                UInt16 nAper = (UInt16)(0x200 + nAddress);
-                Console.WriteLine("Reading status: Zones - Address = {0}/{1} - Range = {2}", nAper, nAddress + 1, nRange);
+                UInt16 nRegister = (UInt16)(0x200 + nAddress);
+                Console.WriteLine("Reading status: Zones - Address = {0}/{1} - Range = {2}", nRegister, nAddress + 1, nRange);
 
                 Int16[] RegValues = null;
                 // Read status registers: Start => End
                 lock (_modbus)
                 {
                     // Send Request
-                    if (!_modbus.SendFc4(_nModbusAddress, nAper, nRange, out RegValues))
+                    if (!_modbus.SendFc4(_nModbusAddress, nRegister, nRange, out RegValues))
                     {
                         TraceMsg(eVerbosity.eError, "MODBUS[{0}] - Error: {1}.", TraceId(), _modbus.LastError);
                         return false;
                     }
-                    TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zones - Address = 0x{0:X}/{1} - Range = {2} ->  RX: {4}", nAper, nAddress + 1, nRange, TraceId(), RegValues != null ? BitConverter.ToString(RegValues.SelectMany(x => BitConverter.GetBytes(x)).ToArray()) : "<null>");
+                    TraceMsg(eVerbosity.eDebug, "MODBUS[{3}] - Zones - Address = 0x{0:X}/{1} - Range = {2} ->  RX: {4}", nRegister, nAddress + 1, nRange, TraceId(), RegValues != null ? BitConverter.ToString(RegValues.SelectMany(x => BitConverter.GetBytes(x)).ToArray()) : "<null>");
 
                     ElementChange eEv = new ElementChange();
                     for (int n = 0; RegValues != null && n < RegValues.Length; n++)
@@ -967,7 +967,7 @@ namespace Belvofen.Nornerex.FenriZo
                             {
                                 ElementFound.LastChange = DateTime.Now;
                                 _dicZoneData[nAddress + n + 1] = ElementFound;
-                                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Zone changed: 0x{1:X}/{2} - Mode: {3}", TraceId(), (nAper + n), (nAddress + n + 1), new_mode);
+                                TraceMsg(eVerbosity.eDebug, "MODBUS[{0}] - Zone changed: 0x{1:X}/{2} - Mode: {3}", TraceId(), (nRegister + n), (nAddress + n + 1), new_mode);
                                 eEv.Element = ElementFound;
                                 if (new_mode == ElementMode.Disabled && old_mode != ElementMode.Disabled)
                                     eEv.Event = ElementEvent.Disabled;
@@ -975,7 +975,7 @@ namespace Belvofen.Nornerex.FenriZo
                                     eEv.Event = ElementEvent.Test;
                                 else if (new_mode == ElementMode.Normal && old_mode != ElementMode.Normal)
                                     eEv.Event = ElementEvent.Ok;
-                                _lElementChanged.Add(eEv);
+                                lElementChanged.Add(eEv);
                             }
                         }
                     }
