@@ -350,7 +350,7 @@ namespace Belvofen.Nornerex.FenriZo
                 // Check for old configuration file.
                 bool bNeedsSave = false;
 
-                // Check if the CallPlan AV attribute has 0 value. If so use the default.
+                // Check if the polling attributes have 0 value. If so use the default.
                 if (_settings.PoolingPanelStatus == 0 && _settings.PoolingDeviceStatus == 0 && _settings.PoolingDeviceAV == 0)
                 {
                     _settings.PoolingPanelStatus = 3000;
@@ -359,7 +359,7 @@ namespace Belvofen.Nornerex.FenriZo
                     bNeedsSave = true;
                 }
 
-                // Check if the CallPlan Debug file name has empty value. If so use the default.
+                // Check if the Debug file name has empty value. If so use the default.
                 if (_settings.DebugFile is null || _settings.DebugFile == "")
                 {
                     _settings.DebugFile = _sBasePath + "\\debug.log";
@@ -560,7 +560,7 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 _nEventsRX++;
                 _dtCBLastPendingEvt = DateTime.Now;
-                if ((int)_evtCBPending.EventType == 0)
+                if (_evtCBPending.EventType == SysEventType.Unknown)
                 {
                     _evtCBPending = evt;
                 }
@@ -882,13 +882,13 @@ namespace Belvofen.Nornerex.FenriZo
                     lstSystemCentral.Add(oNew.Id);
                 }
 
-                List<SysDevGroup> lstDevGroup2 = new List<SysDevGroup>();
-                if (!Utils.XmlObjectFile.Load(sRestoreDir + "\\" + "SysDevGroup.dat", ref lstDevGroup2))
+                List<SysDevGroup> lstSysDevGroup = new List<SysDevGroup>();
+                if (!Utils.XmlObjectFile.Load(sRestoreDir + "\\" + "SysDevGroup.dat", ref lstSysDevGroup))
                 {
                     nRet = -103;
                     return;
                 }
-                foreach (SysDevGroup obj in lstDevGroup2)
+                foreach (SysDevGroup obj in lstSysDevGroup)
                 {
                     if (!lstSystemCentral.Contains(obj.RefSystemCentral))
                     {
@@ -901,13 +901,13 @@ namespace Belvofen.Nornerex.FenriZo
                     }
                 }
                 
-                List<SysDevice> lstDevice2 = new List<SysDevice>();
-                if (!Utils.XmlObjectFile.Load(sRestoreDir + "\\" + "SysDevice.dat", ref lstDevice2))
+                List<SysDevice> lstSysDevice = new List<SysDevice>();
+                if (!Utils.XmlObjectFile.Load(sRestoreDir + "\\" + "SysDevice.dat", ref lstSysDevice))
                 {
                     nRet = -104;
                     return;
                 }
-                foreach (SysDevice obj in lstDevice2)
+                foreach (SysDevice obj in lstSysDevice)
                 {
                     if (!lstSystemCentral.Contains(obj.RefSystemCentral))
                     {
@@ -2461,7 +2461,7 @@ namespace Belvofen.Nornerex.FenriZo
             return true;
         }
 
-        public Boolean QueryMapLocal(Int64 nId, out User obj)
+        public Boolean QueryUser(Int64 nId, out User obj)
         {
             obj = new User();
             obj.Id = 0;

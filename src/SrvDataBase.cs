@@ -147,10 +147,9 @@ namespace Belvofen.Nornerex.FenriZo
         private string GetMonthDataBaseName(int nYear, int nMonth)
         {
             int nIndex = _sDBData.LastIndexOf(".");
-            string s = string.Format("{0}_{1}{2:00}.{3}",
+            return string.Format("{0}_{1}{2:00}.{3}",
                 _sDBData.Substring(0, nIndex), nYear, nMonth,
                 _sDBData.Substring(nIndex + 1));
-            return s;
         }
         // ****************************************************************
         private void DoWork()
@@ -384,7 +383,7 @@ namespace Belvofen.Nornerex.FenriZo
             // Comprobar los MachineName/UUID
             if (!TestTableAuthClient())
                 return false;
-            // Comprobar las name of cluster
+            // Comprobar los nodos
             if (!TestTableSysNode())
                 return false;
             // Comprobar las variables
@@ -839,10 +838,10 @@ namespace Belvofen.Nornerex.FenriZo
 
                 // Actualizar
                 int nCount = 1;
-                List<long> LongList = new List<long>();
+                List<long> lInsertedIds = new List<long>();
                 foreach (SystemCentral sc in old)
                 {
-                    if (LongList.Contains(sc.Id))
+                    if (lInsertedIds.Contains(sc.Id))
                     {
                         continue;
                     }
@@ -854,7 +853,7 @@ namespace Belvofen.Nornerex.FenriZo
                     sql = "UPDATE SystemCentral SET RefSysNode=" +
                         nCount.ToString() + " WHERE IdSystemCentral=" + sc.Id.ToString();
                     ExecuteSQL(sql);
-                    LongList.Add(sc.Id);
+                    lInsertedIds.Add(sc.Id);
                     nCount++;
                 }
             }
@@ -1262,7 +1261,7 @@ namespace Belvofen.Nornerex.FenriZo
             }
             internal ColumnValue(string sName, double dValue)
             {
-                System.Globalization.NumberFormatInfo nf = new NumberFormatInfo();
+                NumberFormatInfo nf = new NumberFormatInfo();
                 nf.NumberDecimalSeparator = ".";
                 this._Name = sName;
                 this._Value = dValue.ToString(nf);

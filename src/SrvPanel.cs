@@ -36,7 +36,7 @@ namespace Belvofen.Nornerex.FenriZo
                 int nLoadedConventionalPanelsCount = 0;
 
                 List<SystemCentral> systemCentralList;
-                _srvCore.QuerySystemCentral(String.Format("SoftDisabled=0"), out systemCentralList);
+                _srvCore.QuerySystemCentral("SoftDisabled=0", out systemCentralList);
 
                 foreach (SystemCentral sc in systemCentralList)
                 {
@@ -214,10 +214,10 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 if (sc.TCPCommsParam != null && sc.TCPCommsParam.Length > 0)
                 {
-                    string[] port = sc.TCPCommsParam.Split(",".ToCharArray());
-                    if (port.Length == 2)
+                    string[] sParams = sc.TCPCommsParam.Split(",".ToCharArray());
+                    if (sParams.Length == 2)
                     {
-                        nornerexPanel.SetTCPCommProperties(port[0], Convert.ToInt32(port[1]));
+                        nornerexPanel.SetTCPCommProperties(sParams[0], Convert.ToInt32(sParams[1]));
                     }
                 }
                 else
@@ -230,10 +230,10 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 if (sc.SerialCommsParam != null && sc.SerialCommsParam.Length > 0)
                 {
-                    string[] port = sc.SerialCommsParam.Split(",".ToCharArray());
-                    if (port.Length == 2)
+                    string[] sParams = sc.SerialCommsParam.Split(",".ToCharArray());
+                    if (sParams.Length == 2)
                     {
-                        nornerexPanel.SetRTUCommProperties(port[0], Convert.ToInt32(port[1]), 8, Parity.None, StopBits.One);
+                        nornerexPanel.SetRTUCommProperties(sParams[0], Convert.ToInt32(sParams[1]), 8, Parity.None, StopBits.One);
                     }
                 }
                 else
@@ -614,7 +614,7 @@ namespace Belvofen.Nornerex.FenriZo
                     int sta;
                     oPanel.GetConvetionalElementStatus(sdx.Device.Id, out sta, out nMode, out tm);
                     // Print device trace
-                    loopId = (int)sdx.Device.DeviceCentralChannel / 1000;
+                    loopId = sdx.Device.DeviceCentralChannel / 1000;
                     address = sdx.Device.DeviceCentralChannel % 1000;
                     name = Convert.ToInt32(oPanel.ModbusAddress).ToString("00") + ":" + loopId.ToString("00") + ":" + address.ToString("000") + " " + sdx.Device.Description;
                     Trace.TraceInformation("Device {0}: Status: {1}, Mode: {2}, LastChange: {3}.", name, sta, nMode, tm.ToString());
@@ -635,7 +635,7 @@ namespace Belvofen.Nornerex.FenriZo
                     oPanel.GetElementStatus(sdx.Device.Id, out bAlarm, out bTechnical, out bFault, out nMode, out tm, out sdx.AV);
 
                     // Print device trace
-                    loopId = (int)sdx.Device.DeviceCentralChannel / 1000;
+                    loopId = sdx.Device.DeviceCentralChannel / 1000;
                     address = sdx.Device.DeviceCentralChannel % 1000;
                     name = Convert.ToInt32(oPanel.ModbusAddress).ToString("00") + ":" + loopId.ToString("00") + ":" + address.ToString("000") + " " + sdx.Device.Description;
                     Trace.TraceInformation("Device {0}: Technical: {1}, InAlarm: {2}, InFault: {3}, Mode: {4}, LastChange: {5}, AV: {6}.", name, bTechnical, bAlarm, bFault, nMode, tm.ToString(), sdx.AV);
@@ -852,17 +852,15 @@ namespace Belvofen.Nornerex.FenriZo
         {
             try
             {
-                foreach (NornerexPanel.ElementChange ec in lElementsChanged)
+                foreach (NornerexPanel.ElementChange ecChange in lElementsChanged)
                 {
-                    NornerexPanel.ElementChange ecChange = ec;
-
                     if (ecChange.Event == NornerexPanel.ElementEvent.Disabled)
                     {
-                        if (ec.Element.AreaId > 0)
+                        if (ecChange.Element.AreaId > 0)
                         {
                             GenerateSysEvent(ecChange.Element.AreaId, nId, ecChange.Element.ZoneId, ecChange.Element.Id, Properties.Resources.SrvPanel_DisabledDesc, Properties.Resources.SrvPanel_DisabledAreaDetails, SysEventType.Event);
                         }
-                        else if (ec.Element.ZoneId > 0 && ec.Element.Id == 0)
+                        else if (ecChange.Element.ZoneId > 0 && ecChange.Element.Id == 0)
                         {
                             GenerateSysEvent(ecChange.Element.AreaId, nId, ecChange.Element.ZoneId, ecChange.Element.Id, Properties.Resources.SrvPanel_DisabledDesc, Properties.Resources.SrvPanel_DisabledZoneDetails, SysEventType.Event);
                         }
@@ -885,11 +883,11 @@ namespace Belvofen.Nornerex.FenriZo
                     }
                     else if (ecChange.Event == NornerexPanel.ElementEvent.Test)
                     {
-                        if (ec.Element.AreaId > 0)
+                        if (ecChange.Element.AreaId > 0)
                         {
                             GenerateSysEvent(ecChange.Element.AreaId, nId, ecChange.Element.ZoneId, ecChange.Element.Id, Properties.Resources.SrvPanel_TestDesc, Properties.Resources.SrvPanel_TestAreaDetails, SysEventType.Test);
                         }
-                        else if (ec.Element.ZoneId > 0 && ec.Element.Id == 0)
+                        else if (ecChange.Element.ZoneId > 0 && ecChange.Element.Id == 0)
                         {
                             GenerateSysEvent(ecChange.Element.AreaId, nId, ecChange.Element.ZoneId, ecChange.Element.Id, Properties.Resources.SrvPanel_TestDesc, Properties.Resources.SrvPanel_TestZoneDetails, SysEventType.Test);
                         }
