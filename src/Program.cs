@@ -1,4 +1,4 @@
-#pragma warning disable 0168,0219,0472,0168,0219,0472,0168,0219,0472
+#pragma warning disable 0168,0219,0472
 namespace Belvofen.Nornerex.FenriZo
 {
     using System;
@@ -58,7 +58,7 @@ namespace Belvofen.Nornerex.FenriZo
                     objRunApp.Status(_sSrvName);
                     return;
                 }
-                else if (args[0].ToString() == "SCM_SERVICE")
+                else if (args[0] == "SCM_SERVICE")
                 {
                     ServiceBase.Run(new ServiceCore());
                     return;

@@ -224,9 +224,9 @@ namespace Belvofen.Nornerex.Utils
             try
             {
                 DataTable dt = new DataTable();
-                SQLiteCommand prob = new SQLiteCommand("pragma table_info(" + table + ")", db);
+                SQLiteCommand cmd = new SQLiteCommand("pragma table_info(" + table + ")", db);
                 SQLiteDataAdapter adap = new SQLiteDataAdapter();
-                adap.SelectCommand = prob;
+                adap.SelectCommand = cmd;
                 adap.Fill(dt);
 
                 foreach (DataRow drow in dt.Rows)
@@ -259,9 +259,9 @@ namespace Belvofen.Nornerex.Utils
             try
             {
                 DataTable dt = new DataTable();
-                SQLiteCommand prob = new SQLiteCommand("pragma table_info(" + table + ")", db);
+                SQLiteCommand cmd = new SQLiteCommand("pragma table_info(" + table + ")", db);
                 SQLiteDataAdapter adap = new SQLiteDataAdapter();
-                adap.SelectCommand = prob;
+                adap.SelectCommand = cmd;
                 adap.Fill(dt);
 
                 foreach (DataRow drow in dt.Rows)
@@ -279,7 +279,7 @@ namespace Belvofen.Nornerex.Utils
                         }
                     }
 
-                    c.Type = ConvertToDateType(drow["type"].ToString());
+                    c.Type = ConvertToDataType(drow["type"].ToString());
                     c.Default = drow["dflt_value"].ToString();
                     if (c.Type == DataType.Integer)
                     {
@@ -310,29 +310,29 @@ namespace Belvofen.Nornerex.Utils
             try
             {
                 DataTable dt = new DataTable();
-                SQLiteCommand prob = new SQLiteCommand("SELECT sql FROM sqlite_master WHERE name=@name AND type='table'", db);
-                prob.Parameters.AddWithValue("@name", table);
+                SQLiteCommand cmd = new SQLiteCommand("SELECT sql FROM sqlite_master WHERE name=@name AND type='table'", db);
+                cmd.Parameters.AddWithValue("@name", table);
                 SQLiteDataAdapter adap = new SQLiteDataAdapter();
-                adap.SelectCommand = prob;
+                adap.SelectCommand = cmd;
                 adap.Fill(dt);
                 if (dt.Rows.Count == 1)
                 {
                     string valores = dt.Rows[0]["sql"].ToString();
                     valores = valores.Substring(valores.IndexOf('(') + 1);
-                    string[] split = valores.Split(',');
-                    foreach (string my in split)
+                    string[] sColumnDefs = valores.Split(',');
+                    foreach (string sColumnDef in sColumnDefs)
                     {
-                        if (my.Contains("PRIMARY KEY") && my.Contains("AUTOINCREMENT"))
+                        if (sColumnDef.Contains("PRIMARY KEY") && sColumnDef.Contains("AUTOINCREMENT"))
                         {
-                            string mses = my.Replace("\r", "");
-                            mses = mses.Replace("\n", "");
-                            mses = Regex.Replace(mses, "PRIMARY KEY", "", RegexOptions.IgnoreCase);
-                            mses = Regex.Replace(mses, "AUTOINCREMENT", "", RegexOptions.IgnoreCase);
-                            mses = Regex.Replace(mses, "NOT NULL", "", RegexOptions.IgnoreCase);
-                            mses = Regex.Replace(mses, "INTEGER", "", RegexOptions.IgnoreCase);
-                            mses = mses.Trim();
+                            string sColumnName = sColumnDef.Replace("\r", "");
+                            sColumnName = sColumnName.Replace("\n", "");
+                            sColumnName = Regex.Replace(sColumnName, "PRIMARY KEY", "", RegexOptions.IgnoreCase);
+                            sColumnName = Regex.Replace(sColumnName, "AUTOINCREMENT", "", RegexOptions.IgnoreCase);
+                            sColumnName = Regex.Replace(sColumnName, "NOT NULL", "", RegexOptions.IgnoreCase);
+                            sColumnName = Regex.Replace(sColumnName, "INTEGER", "", RegexOptions.IgnoreCase);
+                            sColumnName = sColumnName.Trim();
                             string col = ParseName(column.ToLower());
-                            if (col == mses.ToLower() || "[" + col + "]" == mses.ToLower())
+                            if (col == sColumnName.ToLower() || "[" + col + "]" == sColumnName.ToLower())
                             {
                                 return true;
                             }
@@ -355,7 +355,7 @@ namespace Belvofen.Nornerex.Utils
         /// </summary>
         /// <param name="val">Valor a convertir</param>
         /// <returns>Retorna <see cref="DataType"/></returns>
-        public static DataType ConvertToDateType(string val)
+        public static DataType ConvertToDataType(string val)
         {
             if (string.Compare(val, "INTEGER", true) == 0)
             {
@@ -509,10 +509,10 @@ namespace Belvofen.Nornerex.Utils
             catch (Exception)
             {
             }
-            Double np;
-            Double.TryParse(defaultValue, out np);
+            Double dDefault;
+            Double.TryParse(defaultValue, out dDefault);
 
-            return np;
+            return dDefault;
         }
 
         /// <summary>
@@ -530,10 +530,10 @@ namespace Belvofen.Nornerex.Utils
             catch (Exception) 
             {
             }
-            Int32 np;
-            Int32.TryParse(defaultValue,out np);
+            Int32 nDefault;
+            Int32.TryParse(defaultValue,out nDefault);
 
-            return np;
+            return nDefault;
         }
 
         /// <summary>
@@ -553,15 +553,15 @@ namespace Belvofen.Nornerex.Utils
             Trace.TraceInformation("TableManagement.CopyValuesFromTable: Copy values from table '" + tableOrg.Name +"' to table '" + tableDest.Name + ".");
             Stopwatch timer = Stopwatch.StartNew();
 
-            string sqlSelect = "SELECT * FROM " + tableOrg.Name;
+            string sql = "SELECT * FROM " + tableOrg.Name;
             DataTable dt = new DataTable();
-            SQLiteCommand cmd = new SQLiteCommand(sqlSelect, db);
+            SQLiteCommand cmd = new SQLiteCommand(sql, db);
             SQLiteDataAdapter adap = new SQLiteDataAdapter();
             adap.SelectCommand = cmd;
             adap.Fill(dt);
             SQLiteTransaction transaction = db.BeginTransaction();
 
-            sqlSelect = "INSERT INTO " + tableDest.Name + "(";
+            sql = "INSERT INTO " + tableDest.Name + "(";
 
             bool isFirst = true;
             // Create column names.
@@ -571,13 +571,13 @@ namespace Belvofen.Nornerex.Utils
                 ColumnProperties c = tableDest.Columns[i];
                 if (!isFirst)
                 {
-                    sqlSelect += ",";
+                    sql += ",";
                 }
-                sqlSelect += ParseName(c.Name);
+                sql += ParseName(c.Name);
                 isFirst = false;
             }
 
-            sqlSelect += ") VALUES({0})";
+            sql += ") VALUES({0})";
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -623,7 +623,7 @@ namespace Belvofen.Nornerex.Utils
 
                         isFirst = false;
                     }
-                    cmd = new SQLiteCommand(string.Format(sqlSelect, strsqlVals), db);
+                    cmd = new SQLiteCommand(string.Format(sql, strsqlVals), db);
                     cmd.ExecuteNonQuery();
                 }
                 catch (Exception e)

@@ -137,7 +137,6 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             Trace.TraceInformation("SrvWCF.WServiceControlStop(" + bRestart + ")");
             try
             {
-                Process process = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.FileName = "cmd.exe";
@@ -152,7 +151,6 @@ namespace Belvofen.Nornerex.FenriZo.WCF
                     startInfo.Arguments = "/C net stop fenrizo";
                 }
 
-                process.StartInfo = startInfo;
                 Process.Start(startInfo);
             }
             catch (Exception e)
@@ -489,9 +487,9 @@ namespace Belvofen.Nornerex.FenriZo.WCF
                 List<SysDevice> devs = new List<SysDevice>();
                 if (nRefSystemCentral == 0 && nRefSysDevGroup == 0)
                 {
-                    List<SystemCentral> s;
-                    _srvCore.QuerySystemCentral("", out s);
-                    foreach (SystemCentral sc in s)
+                    List<SystemCentral> lstSC;
+                    _srvCore.QuerySystemCentral("", out lstSC);
+                    foreach (SystemCentral sc in lstSC)
                     {
                         _srvCore._srvPanel.GetSysDevicesStatus(sc.Id, 0, ref list);
                         _srvCore.QuerySysDevice("", out devs);
