@@ -767,6 +767,7 @@ namespace Belvofen.Nornerex.FenriZo
       if (_bThreadRunning == true)
         return;
       _bThreadRun = true;
+      _bThreadRunning = true;
       Thread threadModbus = new Thread(DoWork);
       threadModbus.Start();
     }

@@ -131,11 +131,12 @@ namespace Belvofen.Nornerex.FenriZo
 
             // Panel polling thread to trigger panel CB.       
             _bThreadRun = true;
+            _bThreadRunning = true;
             Thread t = new System.Threading.Thread(DoWork);
             t.Start();
 
             // If the NornerexDataDB.dat exists - try to migrate the events to the database.
-            if (File.Exists(_sDBData))
+            if (File.Exists(_sBasePath + "\\" + _sDBData))
             {
                 MigrateEventDatabase();
             }
@@ -203,7 +204,7 @@ namespace Belvofen.Nornerex.FenriZo
 
         private void MigrateEventDatabase()
         {
-            if (!File.Exists(_sDBData))
+            if (!File.Exists(_sBasePath + "\\" + _sDBData))
             {
                 return; // Something went wrong, don't do nothing.
             }
@@ -211,7 +212,7 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 try
                 {
-                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + _sDBData + ";"))
+                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + _sBasePath + "\\" + _sDBData + ";"))
                     {
                         connection.Open();
 
@@ -260,7 +261,7 @@ namespace Belvofen.Nornerex.FenriZo
                     System.GC.WaitForPendingFinalizers();
 
                     // Rename
-                    File.Move(_sDBData, _sDBData.Replace(".dat",".old"));
+                    File.Move(_sBasePath + "\\" + _sDBData, _sBasePath + "\\" + _sDBData.Replace(".dat",".old"));
                 }
                 catch (Exception e)
                 {

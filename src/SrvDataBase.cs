@@ -65,6 +65,7 @@ namespace Belvofen.Nornerex.FenriZo
 
                 _bDBConfigCommitActive = false;
                 _bThreadRun = true;
+                _bThreadRunning = true;
                 // Arranca el thread para abrir y cerrar los periodos de Begin Transaction
                 Thread th = new Thread(new ThreadStart(DoWork));
                 th.Start();
@@ -251,6 +252,9 @@ namespace Belvofen.Nornerex.FenriZo
                     DataTable resultTable;
                     long rowid;
                     ExecuteMonthDataSQL(dbMonth.Year, dbMonth.Month, "commit transaction", out resultTable, false, out rowid, true);
+                    // Sigue abierta si el commit ha fallado: se reintenta
+                    if (!dbMonth.SqlDB.AutoCommit)
+                        return;
                     dbMonth.CommitActive = false;
                 }
             }
@@ -294,6 +298,9 @@ namespace Belvofen.Nornerex.FenriZo
                     DataTable resultTable;
                     long rowid;
                     ExecuteSQL("commit transaction", out resultTable, false, out rowid, true);
+                    // Sigue abierta si el commit ha fallado: se reintenta
+                    if (!_dbConfig.AutoCommit)
+                        return;
 
                     _bDBConfigCommitActive = false;
                 }

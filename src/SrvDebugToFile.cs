@@ -72,6 +72,8 @@ namespace Belvofen.Nornerex.FenriZo
 
                 lock (_lockobj) // Bloqueo para evitar acceso de varios threads  
                 {
+                    // Parado mientras esperaba, o el fichero no se pudo reabrir tras la rotación
+                    if (!_isRuning || (_stWriter == null && !OpenFile())) return;
                     _stWriter.Write(txt);
 
                     var fi = new FileInfo(_debugFile);
@@ -126,8 +128,11 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 _mytraceListener.MyTrace -= new TraceListnerBase.ChangeHandlerMyTrace(OnTrace);
             }
-            _isRuning = false;
-            return CloseFile();
+            lock (_lockobj)
+            {
+                _isRuning = false;
+                return CloseFile();
+            }
         }
         private bool CloseFile()
         {
@@ -140,6 +145,7 @@ namespace Belvofen.Nornerex.FenriZo
                     _stWriter.Write(Environment.NewLine + "********************************************************************" + Environment.NewLine);
                     _stWriter.Flush();
                     _stWriter.Close();
+                    _stWriter = null;
                 }
                 return true;
             }

@@ -966,8 +966,9 @@ namespace Belvofen.Nornerex.FenriZo
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.TraceError("SrvPanel.GenerateSysEvent: Exception " + ex.Message);
                 return false;
             }
         }

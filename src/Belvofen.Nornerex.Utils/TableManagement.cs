@@ -741,7 +741,7 @@ namespace Belvofen.Nornerex.Utils
                             {
                                 keys += ", ";
                             }
-                            keys += c.Name;
+                            keys += ParseName(c.Name);
                             keysCreated = true;
                         }
                     }

@@ -18,7 +18,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
         private ConcurrentDictionary<string, ISrvWCFCallBack> _dicCBRegistered = new ConcurrentDictionary<string, ISrvWCFCallBack>();
         private SrvCore _srvCore;
         private bool _bRunning;
-        private string _sNextPutFileName = "";
+        private ConcurrentDictionary<string, string> _dicNextPutFileName = new ConcurrentDictionary<string, string>(); // By client session
 
         public SrvWCF(SrvCore core)
         {
@@ -156,6 +156,7 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             catch (Exception e)
             {
                 Trace.TraceError("SrvWCF.WServiceControlStop(" + bRestart + ")=" + e.Message);
+                return CommunicationResult.Error;
             }
 
             return CommunicationResult.Ok;
@@ -181,35 +182,35 @@ namespace Belvofen.Nornerex.FenriZo.WCF
         }
         public CommunicationResult WPutFileName(string sFileName)
         {
-            _sNextPutFileName = sFileName;
+            _dicNextPutFileName[OperationContext.Current.SessionId] = sFileName;
             return CommunicationResult.Ok;
         }
         public CommunicationResult WPutFile(System.IO.Stream ft)
         {
-            if (_sNextPutFileName.Length == 0) return CommunicationResult.Error;
+            string sNextPutFileName;
+            if (!_dicNextPutFileName.TryRemove(OperationContext.Current.SessionId, out sNextPutFileName) || sNextPutFileName.Length == 0) return CommunicationResult.Error;
             try
             {
-                string sFilePath = _sNextPutFileName;
-                if (_sNextPutFileName.StartsWith(@"Maps\") || _sNextPutFileName.StartsWith(@"Backup\")) sFilePath = _srvCore._sBasePath + "\\" + _sNextPutFileName;
-                else if(_sNextPutFileName.StartsWith(@".\")) {
-                    _sNextPutFileName = _sNextPutFileName.Substring(2);
-                    sFilePath = _srvCore._sBasePath + "\\" + _sNextPutFileName;
+                string sFilePath = sNextPutFileName;
+                if (sNextPutFileName.StartsWith(@"Maps\") || sNextPutFileName.StartsWith(@"Backup\")) sFilePath = _srvCore._sBasePath + "\\" + sNextPutFileName;
+                else if(sNextPutFileName.StartsWith(@".\")) {
+                    sNextPutFileName = sNextPutFileName.Substring(2);
+                    sFilePath = _srvCore._sBasePath + "\\" + sNextPutFileName;
                 }
 
                 // Only files inside the service folder.
-                if (!Path.GetFullPath(sFilePath).StartsWith(_srvCore._sBasePath + "\\")) throw new UnauthorizedAccessException(_sNextPutFileName);
+                if (!Path.GetFullPath(sFilePath).StartsWith(_srvCore._sBasePath + "\\")) throw new UnauthorizedAccessException(sNextPutFileName);
                 Directory.CreateDirectory(Path.GetDirectoryName(sFilePath));
-                FileStream outputFile = File.Create(sFilePath);
-                ft.CopyTo(outputFile);
-                outputFile.Close();
+                using (FileStream outputFile = File.Create(sFilePath))
+                {
+                    ft.CopyTo(outputFile);
+                }
             }
             catch (Exception e)
             {
-                _sNextPutFileName = "";
                 Trace.TraceError("SrvWcf.WPutFile: Exception " + e.Message);
                 return CommunicationResult.Error;
             }
-            _sNextPutFileName = "";
             return CommunicationResult.Ok;
         }
         public CommunicationResult WBackupSystem(out string sFileName, out int nRet, User user)
@@ -439,11 +440,13 @@ namespace Belvofen.Nornerex.FenriZo.WCF
             list = new List<string>();
             try
             {
-                System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSSerial_PortName");
-
-                foreach (System.Management.ManagementObject queryObj in searcher.Get())
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSSerial_PortName"))
+                using (System.Management.ManagementObjectCollection queryCollection = searcher.Get())
                 {
-                    list.Add(queryObj["PortName"].ToString());
+                    foreach (System.Management.ManagementObject queryObj in queryCollection)
+                    {
+                        list.Add(queryObj["PortName"].ToString());
+                    }
                 }
             }
             catch (System.Management.ManagementException e)

@@ -64,6 +64,9 @@ namespace FenriZo.Tests
                 Assert.Equal(0, TableManagement.MakeAndCompareTable(db, tableU));
                 new SQLiteCommand("DELETE FROM U WHERE B='y'", db).ExecuteNonQuery();
                 Assert.Equal(2, TableManagement.MakeAndCompareTable(db, tableU));
+                // A key column named with a reserved word.
+                var key = new ColumnProperties("Values") { Type = DataType.Integer, Key = true };
+                Assert.Equal(3, TableManagement.MakeAndCompareTable(db, new TableProperties("V", new List<ColumnProperties> { key, new ColumnProperties("B") })));
             }
             Assert.Equal("1|kept|None|", Env.Sql(sDB, "SELECT * FROM T")[0]);
             Assert.Equal("1|x|", Env.Sql(sDB, "SELECT * FROM U")[0]);

@@ -18,7 +18,8 @@ namespace FenriZo.Tests
 
         static void OldEventDatabase(string sDir)
         {
-            Env.Sql(Path.Combine(sDir, "NornerexDataDB.dat"), "CREATE TABLE SysEvent (IdSysEvent INTEGER PRIMARY KEY, EventDateTime DATETIME, EventDateTimeCentral DATETIME," +
+            // In the service's folder (named as the service names its files), not in the working folder.
+            Env.Sql(sDir + "\\NornerexDataDB.dat", "CREATE TABLE SysEvent (IdSysEvent INTEGER PRIMARY KEY, EventDateTime DATETIME, EventDateTimeCentral DATETIME," +
                 " EventType INTEGER, EventDescription VARCHAR, EventDetails VARCHAR, refSystemCentral INTEGER, SystemCentral VARCHAR," +
                 " refSysArea INTEGER, SysArea VARCHAR, refSysDevGroup INTEGER, SysDevGroup VARCHAR, refSysDevice INTEGER, SysDevice VARCHAR," +
                 " Location VARCHAR, AckBy VARCHAR, AckAt DATETIME, AuxConfig VARCHAR);" +
@@ -67,7 +68,7 @@ namespace FenriZo.Tests
             Assert.Contains(Events(DateTime.Now), e => e.Description == "Service Started");
 
             Assert.Contains(Events(new DateTime(2025, 3, 1)), e => e.Description == "Old alarm" && e.EventType == SysEventType.Alarm);
-            Assert.True(File.Exists(Path.Combine(_srv.Dir, "NornerexDataDB.old")));
+            Assert.True(File.Exists(_srv.File("NornerexDataDB.old")));
         }
 
         [Fact]
@@ -84,6 +85,8 @@ namespace FenriZo.Tests
             Assert.Equal(CommunicationResult.Ok, _c.WKeepAlive("x"));
             Assert.Equal(CommunicationResult.Ok, _c.WSubscribeCallBacks("x"));
             Assert.Equal(CommunicationResult.Ok, _c.WUnsubscribeCallBacks("x"));
+            // Here no cmd.exe is on the service's PATH: the stop cannot start, and the caller hears so.
+            Assert.Equal(CommunicationResult.Error, _c.WServiceControlStop(false));
         }
 
         [Fact]
@@ -234,6 +237,14 @@ namespace FenriZo.Tests
                 _c.WGetFile(@"Maps\plan.png").CopyTo(ms);
                 Assert.Equal(data, ms.ToArray());
             }
+            // Two clients putting at once: each file goes where its own client named it.
+            ISrvWCF other = _srv.Connect(new CallBacks());
+            Assert.Equal(CommunicationResult.Ok, _c.WPutFileName(@"Maps\mine.png"));
+            Assert.Equal(CommunicationResult.Ok, other.WPutFileName(@"Maps\other.png"));
+            Assert.Equal(CommunicationResult.Ok, _c.WPutFile(new MemoryStream(new byte[] { 1 })));
+            Assert.Equal(CommunicationResult.Ok, other.WPutFile(new MemoryStream(new byte[] { 2 })));
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(_srv.File(@"Maps\mine.png")));
+            Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(_srv.File(@"Maps\other.png")));
             // A name outside the service's folder is refused.
             string sOutside = Path.Combine(Env.NewDir(), "plan.png");
             Assert.Equal(CommunicationResult.Ok, _c.WPutFileName(sOutside));

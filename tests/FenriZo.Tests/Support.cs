@@ -113,10 +113,16 @@ namespace FenriZo.Tests
             _sLock = Path.Combine(Dir, "..", "lock");
             Env.Run("mono-service", "-l:" + _sLock + " -d:" + Dir + " " + Path.Combine(Dir, "FenriZo.exe") + " SCM_SERVICE", null, sPreload);
             Env.WaitFor(() => PortOpen(Port), b => b, 60);
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max, SendTimeout = TimeSpan.FromMinutes(2) };
-            Client = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(CallBacks), binding,
-                new EndpointAddress("net.tcp://localhost:" + Port + "/NornerexService")).CreateChannel();
+            Client = Connect(CallBacks);
             Assert.Equal(CommunicationResult.Ok, Client.WSubscribeCallBacks(Guid.NewGuid().ToString()));
+        }
+
+        /// <summary>A client of its own.</summary>
+        internal ISrvWCF Connect(CallBacks callBacks)
+        {
+            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max, SendTimeout = TimeSpan.FromMinutes(2) };
+            return new DuplexChannelFactory<ISrvWCF>(new InstanceContext(callBacks), binding,
+                new EndpointAddress("net.tcp://localhost:" + Port + "/NornerexService")).CreateChannel();
         }
 
         /// <summary>A file the service names base path + "\" + name (one file name holding a backslash here).</summary>
@@ -150,14 +156,15 @@ namespace FenriZo.Tests
     /// <summary>The panel stand-in (stubs/panel.py) on a loopback port, its registers set from a file.</summary>
     public sealed class Panel : IDisposable
     {
-        public readonly int Port = Env.FreePort();
+        public readonly int Port;
         readonly string _sDir = Env.NewDir();
         readonly Dictionary<string, Dictionary<string, int>> _regs = new Dictionary<string, Dictionary<string, int>>
             { { "holding", new Dictionary<string, int>() }, { "input", new Dictionary<string, int>() } };
         readonly Process _proc;
 
-        public Panel(string sExtraArgs = "")
+        public Panel(string sExtraArgs = "", int nPort = 0)
         {
+            Port = nPort > 0 ? nPort : Env.FreePort();
             Save();
             var psi = new ProcessStartInfo("python3", Path.Combine(Env.Stubs, "panel.py") + " --tcp 127.0.0.1:" + Port +
                 " --regs " + RegsFile + " --writes " + WritesFile + " " + sExtraArgs) { UseShellExecute = false, RedirectStandardOutput = true };
