@@ -43,18 +43,20 @@ namespace Belvofen.Nornerex.FenriZo
 			short[] lValues = { Convert.ToInt16(key) };
             bool bRet = false;
 
+            // The polling thread reads and sets the same status meanwhile: reset and pool under the same lock
+            List<PanelEvent> lPanelEvents = new List<PanelEvent>();
+
             // Call MODBUS function code 16
             lock (_modbus)
             {
                 bRet = _modbus.SendFc16(_nModbusAddress, 0x24, lValues);
+
+                //Cuando el pulsador sea Reset reseteo los valores de Estados Generales
+                if (key == PanelKey.Reset) ResetInternalStatus(true, false);
+
+                if (_nPoolingPanelStatus > 0)
+                    PoolPanelStats(false, ref lPanelEvents);
             }
-
-            //Cuando el pulsador sea Reset reseteo los valores de Estados Generales
-            if (key == PanelKey.Reset) ResetInternalStatus(true, false);
-
-            List<PanelEvent> lPanelEvents = new List<PanelEvent>();
-            if (_nPoolingPanelStatus > 0)
-                PoolPanelStats(false, ref lPanelEvents);
             if (lPanelEvents.Count > 0)
                 InvokeOnEventPanelChangedStatus(_nId, lPanelEvents);
 
@@ -214,6 +216,7 @@ namespace Belvofen.Nornerex.FenriZo
                                                                                   (EventConnection.ConnetionEstablishedBack));
                                 // Mark as already connected - first time
                                 bFirstTimeConnect = false;
+                                bFirstTry = true;
                                 // Reset all states to ensure sync
                                 ResetInternalStatus(true, false);
                             }
@@ -238,6 +241,7 @@ namespace Belvofen.Nornerex.FenriZo
                                                                                   (EventConnection.ConnetionEstablishedBack));
                                 // Mark as already connected - first time
                                 bFirstTimeConnect = false;
+                                bFirstTry = true;
                                 // Reset all states to ensure sync
                                 ResetInternalStatus(true, false);
                             }
@@ -264,7 +268,10 @@ namespace Belvofen.Nornerex.FenriZo
 
                            // Call to pool panel status - mas Estados Generales
                            lPanelEvents.Clear();
-                           bReadOk = PoolPanelStats((_bCOSMO && bJustConnected), ref lPanelEvents);
+                           lock (_modbus)
+                           {
+                               bReadOk = PoolPanelStats((_bCOSMO && bJustConnected), ref lPanelEvents);
+                           }
                            if (!bReadOk)
                            {
                                if (!_modbus.Connected)

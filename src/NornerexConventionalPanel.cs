@@ -27,22 +27,23 @@ namespace Belvofen.Nornerex.FenriZo
 
             bool result = false;
 
+            List<PanelEvent> lPanelEvents = new List<PanelEvent>();
+
+            // The polling thread reads and sets the same status meanwhile: reset and pool under the same lock
             lock (_modbus)
             {
                 result = _modbus.SendFc16(_nModbusAddress, 12, buffer);
-            }
 
-            if (key == NornerexPanel.PanelKey.Reset)
-            {
-                ResetInternalStatus(true);
-            }
+                if (key == NornerexPanel.PanelKey.Reset)
+                {
+                    ResetInternalStatus(true);
+                }
 
-            // Pool panel status now!
-            List<PanelEvent> lPanelEvents = new List<PanelEvent>();
-
-            if (_nPoolingPanelStatus > 0)
-            {
-                PoolPanelStats(false,ref lPanelEvents);
+                // Pool panel status now!
+                if (_nPoolingPanelStatus > 0)
+                {
+                    PoolPanelStats(false,ref lPanelEvents);
+                }
             }
             if (lPanelEvents.Count > 0)
             {
@@ -195,6 +196,7 @@ namespace Belvofen.Nornerex.FenriZo
                                 InvokeOnEventConnection(_nId, bFirtTime ? EventConnection.Connected : EventConnection.ConnetionRestored);
 
                                 bFirtTime = false;
+                                bNoError = true;
 
                                 ResetInternalStatus(true);
                             }
@@ -218,6 +220,7 @@ namespace Belvofen.Nornerex.FenriZo
                                 InvokeOnEventConnection(_nId, bFirtTime ? EventConnection.Connected : EventConnection.ConnetionRestored);
 
                                 bFirtTime = false;
+                                bNoError = true;
 
                                 ResetInternalStatus(true);
                             }
@@ -243,7 +246,10 @@ namespace Belvofen.Nornerex.FenriZo
                             dtPanelPooling = DateTime.Now;
 
                             lPanelEvents.Clear();
-                            bReadOk = PoolPanelStats(_bCOSMO && bJustConnected,ref lPanelEvents);
+                            lock (_modbus)
+                            {
+                                bReadOk = PoolPanelStats(_bCOSMO && bJustConnected,ref lPanelEvents);
+                            }
 
                             if (!bReadOk)
                             {

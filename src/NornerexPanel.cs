@@ -521,6 +521,7 @@ namespace Belvofen.Nornerex.FenriZo
       nInTechnicalEvent = 0;
       nDisabled = 0;
       nInTest = 0;
+      lock (_dicelDataById)
       foreach (long KeyId in new List<long>(_dicelDataById.Keys))
       {
         if (_dicelDataById[KeyId].ZoneId == nZoneId)
@@ -551,6 +552,7 @@ namespace Belvofen.Nornerex.FenriZo
       nInTechnicalEvent = 0;
       nDisabled = 0;
       nInTest = 0;
+      lock (_dicelDataById)
       foreach (long KeyId in new List<long>(_dicelDataById.Keys))
       {
         nElements++;
@@ -574,6 +576,7 @@ namespace Belvofen.Nornerex.FenriZo
       bool bFilterFault, bool bFilterDisabled, ref List<ElementData> lElementsData)
     {
       lElementsData.Clear();
+      lock (_dicelDataById)
       foreach (long KeyId in new List<long>(_dicelDataById.Keys))
       {
         if (bUseFilters == false)
@@ -707,6 +710,7 @@ namespace Belvofen.Nornerex.FenriZo
       lock (_dicelDataById)
       {
         _dicelDataById.Clear();
+        _dicelDataByAddress.Clear();
         _dicMaxAddressByLoop.Clear();
       }
     }

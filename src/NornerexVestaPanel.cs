@@ -44,15 +44,16 @@ namespace Belvofen.Nornerex.FenriZo
 
             bool bRet = false;
 
+            // The polling thread reads and sets the same status meanwhile: reset under its lock
             lock (_modbus)
             {
                 // Send action message
                 bRet = _modbus.SendFc16(_nModbusAddress, 0x20, Values);
-            }
 
-            // On reset clear internal states...
-            if (key == PanelKey.Reset)
-                ResetInternalStatus(true, false);
+                // On reset clear internal states...
+                if (key == PanelKey.Reset)
+                    ResetInternalStatus(true, false);
+            }
             return bRet;
         }
 
@@ -263,6 +264,7 @@ namespace Belvofen.Nornerex.FenriZo
                                     bJustConnected = true;
                                     InvokeOnEventConnection(_nId, bNoConnRestore ? EventConnection.Connected : EventConnection.ConnectionResumed);
                                     bNoConnRestore = false;
+                                    bNoConnErrorSend = true;
                                     ResetInternalStatus(true, false);
                                 }
                                 else if (bNoConnErrorSend)
@@ -284,6 +286,7 @@ namespace Belvofen.Nornerex.FenriZo
                                     bJustConnected = true;
                                     InvokeOnEventConnection(_nId, bNoConnRestore ? EventConnection.Connected : EventConnection.ConnectionResumed);
                                     bNoConnRestore = false;
+                                    bNoConnErrorSend = true;
                                     ResetInternalStatus(true, false);
                                 }
                                 else if (bNoConnErrorSend)
@@ -308,7 +311,10 @@ namespace Belvofen.Nornerex.FenriZo
                             // Clear panel events list
                             lPanelEvents.Clear();
 
-                            bPanelStatOk = PoolPanelStats(_bCOSMO && bJustConnected, ref lPanelEvents);
+                            lock (_modbus)
+                            {
+                                bPanelStatOk = PoolPanelStats(_bCOSMO && bJustConnected, ref lPanelEvents);
+                            }
 
                             if (!bPanelStatOk && !_modbus.Connected)
                             {

@@ -78,9 +78,10 @@ namespace Belvofen
 				_modbusTCP.timeout = (ushort)_nTimeOut;
 				_bConnected = _modbusTCP.connected;
 			}
-			catch (System.Exception)
+			catch (System.Exception ex)
 			{
 				_bConnected = false;
+				_sLastError = ex.Message;
 			}
 
 			return _bConnected;
@@ -293,8 +294,9 @@ namespace Belvofen
 
 					if (!TCPWaitAnswer()) return false;
 				}
-				catch (System.Exception)
+				catch (System.Exception ex)
 				{
+					_sLastError = ex.Message;
 					Close();
 					return false;
 				}
@@ -347,8 +349,9 @@ namespace Belvofen
 
 				}
 				
-				catch (System.Exception)
+				catch (System.Exception ex)
 				{
+					_sLastError = ex.Message;
 					Close();
 					return false;
 				}
@@ -381,7 +384,6 @@ namespace Belvofen
 			if ((_nRetExcpetion == 0 && _nRetTransactionId == 0))
 			{
 				_sLastError = "Time-out!";
-				_nConsecutiveErrors++;
 				if (++_nConsecutiveErrors > _nMaxRetries) Close();
 				return false;
 			}

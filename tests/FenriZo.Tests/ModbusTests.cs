@@ -44,6 +44,11 @@ namespace FenriZo.Tests
                 Assert.False(modbus.Connected);
             }
 
+            // Nothing listens: the connect error is told.
+            var modbusNone = new Modbus { TimeOut = 1000 };
+            Assert.False(modbusNone.Open("127.0.0.1", Env.FreePort()));
+            Assert.NotEmpty(modbusNone.LastError);
+
             // A slave that accepts the connection and never answers.
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
@@ -52,6 +57,9 @@ namespace FenriZo.Tests
             short[] none;
             Assert.False(modbusSilent.SendFc3(1, 0x20, 2, out none));
             Assert.Equal("Time-out!", modbusSilent.LastError);
+            // Closed only after more time-outs in a row than MaxRetries (3).
+            Assert.False(modbusSilent.SendFc3(1, 0x20, 2, out none));
+            Assert.True(modbusSilent.Connected);
             modbusSilent.Close();
             silent.Stop();
         }

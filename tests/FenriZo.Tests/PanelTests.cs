@@ -164,6 +164,32 @@ namespace FenriZo.Tests
         }
 
         [Fact]
+        public void Monitoring_ConnectionLostAndEachFailureToConnectAreReported()
+        {
+            int nPort = Env.FreePort();
+            long nNode;
+            _c.WInsertSysNode(new SysNode { Description = "Far site" }, out nNode, Admin);
+            var sc = new SystemCentral { RefSysNode = nNode, PanelType = (int)SystemCentralType.Conventional, Description = "Far", Address = "4", ModbusAddress = "1",
+                CommType = SystemCentralCommType.TCP, TCPCommsParam = "127.0.0.1," + nPort, CommTimeOut = 1000 };
+            _c.WInsertSystemCentral(sc, out sc.Id, Admin);
+            Func<List<SysEvent>> unableToConnect = () => Events("refSystemCentral=" + sc.Id + " AND EventDetails LIKE 'Unable to connect%'");
+            Assert.Equal(CommunicationResult.Ok, _c.WLoadSystemCentral(sc));
+            try
+            {
+                // Nothing answers at first; then the panel is there at the next try (30 s on), and goes away again.
+                Assert.Single(Env.WaitFor(unableToConnect, l => l.Count > 0));
+                using (new Panel("", nPort))
+                    Assert.NotEqual(SystemCentralStatus.NoConnection, Env.WaitFor(() => _p.PanelStatus(sc.Id), s => s != SystemCentralStatus.NoConnection, 45));
+                Assert.Equal(SystemCentralStatus.NoConnection, Env.WaitFor(() => _p.PanelStatus(sc.Id), s => s == SystemCentralStatus.NoConnection));
+                Assert.Equal(2, Env.WaitFor(unableToConnect, l => l.Count > 1, 45).Count);
+            }
+            finally
+            {
+                _c.WUnloadSystemCentral(sc);
+            }
+        }
+
+        [Fact]
         public void Monitoring_UnloadAndLoadADevice()
         {
             List<SysDeviceExt> list;
