@@ -204,7 +204,8 @@ namespace Belvofen.Nornerex.FenriZo
 
         private void MigrateEventDatabase()
         {
-            if (!File.Exists(_sBasePath + "\\" + _sDBData))
+            string sDBData = _sBasePath + "\\" + _sDBData;
+            if (!File.Exists(sDBData))
             {
                 return; // Something went wrong, don't do nothing.
             }
@@ -212,7 +213,7 @@ namespace Belvofen.Nornerex.FenriZo
             {
                 try
                 {
-                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + _sBasePath + "\\" + _sDBData + ";"))
+                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + sDBData + ";"))
                     {
                         connection.Open();
 
@@ -261,7 +262,7 @@ namespace Belvofen.Nornerex.FenriZo
                     System.GC.WaitForPendingFinalizers();
 
                     // Rename
-                    File.Move(_sBasePath + "\\" + _sDBData, _sBasePath + "\\" + _sDBData.Replace(".dat",".old"));
+                    File.Move(sDBData, _sBasePath + "\\" + _sDBData.Replace(".dat",".old"));
                 }
                 catch (Exception e)
                 {
